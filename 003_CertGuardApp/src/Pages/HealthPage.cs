@@ -249,7 +249,7 @@ namespace CertGuard.App.Pages
                 string reason = null;
                 // Write returns false and fills reason instead of throwing. Exceptions from the
                 // dialog or from opening the file are caught below.
-                if (ExcelExport.Write(dlg.FileName, "数据体检", headers, rows, widths, ref reason))
+                if (ExcelExport.Write(dlg.FileName, "数据体检", headers, rows, widths, out reason))
                 {
                     if (SkinMessageBox.Confirm("报告已导出（" + _items.Count + " 条）。" + Environment.NewLine + "现在打开吗？", "导出完成"))
                     {
