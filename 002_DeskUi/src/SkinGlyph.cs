@@ -135,6 +135,28 @@ namespace DeskUi
                     g.DrawEllipse(pen, 3.1f, 3.1f, 8.2f, 8.2f);
                     g.DrawLine(pen, 10f, 10f, 13.3f, 13.3f);
                     break;
+                case SkinGlyphKind.Bell:
+                    g.DrawArc(pen, 4.2f, 3f, 7.6f, 7.6f, 180f, 180f);
+                    g.DrawLine(pen, 4.2f, 6.8f, 4.2f, 10.4f);
+                    g.DrawLine(pen, 11.8f, 6.8f, 11.8f, 10.4f);
+                    g.DrawLine(pen, 2.8f, 11.4f, 13.2f, 11.4f);
+                    g.DrawLine(pen, 6.8f, 13.4f, 9.2f, 13.4f);
+                    break;
+                case SkinGlyphKind.Branch:
+                    g.DrawEllipse(pen, 3.2f, 2.4f, 2.8f, 2.8f);
+                    g.DrawEllipse(pen, 3.2f, 10.8f, 2.8f, 2.8f);
+                    g.DrawEllipse(pen, 10f, 4.6f, 2.8f, 2.8f);
+                    g.DrawLine(pen, 4.6f, 5.2f, 4.6f, 10.8f);
+                    g.DrawBezier(pen, 11.4f, 7.4f, 11.4f, 10f, 4.6f, 8f, 4.6f, 10.8f);
+                    break;
+                case SkinGlyphKind.Certificate:
+                    g.DrawRectangle(pen, 2.6f, 2.8f, 10.8f, 8f);
+                    g.DrawLine(pen, 4.8f, 5.4f, 11.2f, 5.4f);
+                    g.DrawLine(pen, 4.8f, 7.8f, 8.4f, 7.8f);
+                    g.DrawEllipse(pen, 9.4f, 8.6f, 3f, 3f);
+                    g.DrawLine(pen, 10f, 11.4f, 9.6f, 13.6f);
+                    g.DrawLine(pen, 12f, 11.4f, 12.4f, 13.6f);
+                    break;
             }
         }
 

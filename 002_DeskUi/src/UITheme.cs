@@ -615,18 +615,21 @@ namespace DeskUi
     /// <summary>SkinGlyph 内建支持的画笔线条字形。</summary>
     public enum SkinGlyphKind
     {
-        Plus, Trash, Refresh, Close, Folder, Inbox, Info, Success, Warning, Danger, Check, ChevronRight, Search
+        Plus, Trash, Refresh, Close, Folder, Inbox, Info, Success, Warning, Danger, Check, ChevronRight, Search,
+        Bell, Branch, Certificate
     }
 
     /// <summary>SkinLabel 文本级别。</summary>
-    public enum SkinLabelStyle { Body, Secondary, Section, Title, Small, Accent, Danger }
+    public enum SkinLabelStyle
+    {
+        Body, Secondary, Section, Title, Small, Accent, Danger,
+        Caption, Muted, Hint, SectionTitle, CardTitle, Success, Primary, Normal, Subtitle, PageTitle,
+        BodyHint, TitleStrong, TitleSm, Stat, SmallCaption, HeadingMd, BodyMuted, Strong, PageDesc
+    }
 
     /// <summary>提示消息的语义种类。</summary>
     public enum SkinMsgKind { Info, Success, Warning, Danger }
 
     /// <summary>弹层提示种类。</summary>
     public enum SkinToastKind { Info, Success, Warning, Error }
-
-    /// <summary>数据列表列的对齐方式。</summary>
-    public enum SkinDataAlign { Left, Center, Right }
 }

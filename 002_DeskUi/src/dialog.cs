@@ -370,7 +370,7 @@ namespace DeskUi
             {
                 _preferSafeDefault = value;
                 // Only the default (Enter) button moves. With a single button, nothing changes.
-                if (value && _buttons.Count > 1) AcceptButton = _buttons[1];
+                if (value && _buttons.Count > 1) { AcceptButton = _buttons[1]; ActiveControl = _buttons[1]; }
             }
         }
 
