@@ -137,6 +137,12 @@ namespace DeskUi
         public event EventHandler SelectionChanged;
         public event EventHandler ItemActivate;
 
+        /// <summary>
+        /// Not zero-width: Mono's AutoScroll throws when a list narrower than its scroll bar gets
+        /// its window handle before the first layout.
+        /// </summary>
+        protected override Size DefaultSize { get { return new Size(200, 120); } }
+
         public SkinDataList()
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable |

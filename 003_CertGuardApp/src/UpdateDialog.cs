@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using CertGuard.Core.Services;
+using DeskUi;
 
 namespace CertGuard.App
 {

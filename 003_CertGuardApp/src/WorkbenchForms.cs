@@ -1,6 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
-using CertGuard.Core.Db;
+using CertGuard.Core.Data;
 using CertGuard.Core.Services;
 using DeskUi;
 

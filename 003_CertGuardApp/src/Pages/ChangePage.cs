@@ -16,7 +16,7 @@ namespace CertGuard.App.Pages
         /// Item order must match StatusKey; index 0 ("all") is selected in the constructor, so the
         /// first refresh lists every status.
         /// </summary>
-        private readonly SkinComboBox _cboStatus = MkCombo("全部", "待审批", "办理中", "已完成", "已取消");
+        private readonly SkinComboBox _cboStatus = MkCombo(new[] { "全部", "待审批", "办理中", "已完成", "已取消" });
         private readonly SkinTextBox _txtKeyword = MkText("搜索证照名称 / 证号 / 备注");
         private readonly SkinLabel _lblStat = MkLabel(string.Empty, SkinLabelStyle.Hint);
 

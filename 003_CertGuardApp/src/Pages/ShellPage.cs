@@ -42,7 +42,7 @@ namespace CertGuard.App.Pages
             c.Bounds = new Rectangle(Sc(x), Sc(y), Sc(w), Sc(h));
         }
 
-        protected static SkinCard MkCard(Control parent)
+        protected static SkinCard MkCard(Control parent = null)
         {
             var c = new SkinCard();
             c.Padding = new Padding(0);
@@ -51,6 +51,8 @@ namespace CertGuard.App.Pages
             if (parent != null) parent.Controls.Add(c);
             return c;
         }
+
+        protected static SkinLabel MkLabel(string text, SkinLabelStyle style) { return MkLabel(null, text, style); }
 
         protected static SkinLabel MkLabel(Control parent, string text, SkinLabelStyle style)
         {
@@ -67,6 +69,8 @@ namespace CertGuard.App.Pages
             if (parent != null) parent.Controls.Add(l);
             return l;
         }
+
+        protected static SkinButton MkButton(string text, SkinButton.SkinButtonStyle style = SkinButton.SkinButtonStyle.Secondary) { return MkButton(null, text, style); }
 
         protected static SkinButton MkButton(Control parent, string text, SkinButton.SkinButtonStyle style)
         {
@@ -85,6 +89,8 @@ namespace CertGuard.App.Pages
             return b;
         }
 
+        protected static SkinTextBox MkText(string placeholder) { return MkText(null, placeholder); }
+
         protected static SkinTextBox MkText(Control parent, string placeholder)
         {
             var t = new SkinTextBox();
@@ -96,7 +102,9 @@ namespace CertGuard.App.Pages
             return t;
         }
 
-        protected static SkinComboBox MkCombo(Control parent, string[] items)
+        protected static SkinComboBox MkCombo(string[] items) { return MkCombo((Control)null, items); }
+
+        protected static SkinComboBox MkCombo(Control parent, params string[] items)
         {
             var c = new SkinComboBox();
             c.Font = UITheme.InputFont;
@@ -107,7 +115,7 @@ namespace CertGuard.App.Pages
             return c;
         }
 
-        protected static SkinToggleSwitch MkToggle(Control parent)
+        protected static SkinToggleSwitch MkToggle(Control parent = null)
         {
             var t = new SkinToggleSwitch();
             t.Size = new Size(40, 22);
@@ -117,7 +125,7 @@ namespace CertGuard.App.Pages
             return t;
         }
 
-        protected static SkinDataList MkGrid(Control parent)
+        protected static SkinDataList MkGrid(Control parent = null)
         {
             var g = new SkinDataList();
             g.Font = UITheme.ListFont;
@@ -129,6 +137,8 @@ namespace CertGuard.App.Pages
             SkinScrollHost.Attach(g);
             return g;
         }
+
+        protected static SkinEmptyState MkEmpty(string title, string desc, string action, SkinGlyphKind glyph) { return MkEmpty(null, title, desc, action, glyph); }
 
         protected static SkinEmptyState MkEmpty(Control parent, string title, string desc, string action, SkinGlyphKind glyph)
         {
