@@ -17,6 +17,7 @@ namespace CertGuard.Tests
             Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            Environment.SetEnvironmentVariable("RCW_USAGE_OFF", "1");
             Db.Init();
             Cfg = new AppConfig();
         }

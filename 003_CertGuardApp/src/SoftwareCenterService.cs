@@ -19,6 +19,15 @@ namespace CertGuard.App
         public const string ListApi = SiteRoot + "/portal/blog/api/resource/list";
         public const string DetailUrlPrefix = SiteRoot + "/portal/blog/resource/";
         public const int DefaultPageSize = 24;
+        /// <summary>联调用：环境变量 ELMEREX_SOFTCENTER_URL 可改用另一台目录服务，缺省为 ListApi。</summary>
+        public static string ListUrl
+        {
+            get
+            {
+                string v = Environment.GetEnvironmentVariable("ELMEREX_SOFTCENTER_URL");
+                return string.IsNullOrEmpty(v) || v.Trim().Length == 0 ? ListApi : v.Trim();
+            }
+        }
         /// <summary>
         /// Numeric value of TLS 1.2, used by cast because the .NET Framework 4.0
         /// SecurityProtocolType enum has no named member for it.
@@ -161,7 +170,7 @@ namespace CertGuard.App
             if (pageNum < 1) pageNum = 1;
             if (pageSize < 1) pageSize = DefaultPageSize;
             StringBuilder sb = new StringBuilder();
-            sb.Append(ListApi);
+            sb.Append(ListUrl);
             sb.Append("?pageNum=").Append(pageNum.ToString(CultureInfo.InvariantCulture));
             sb.Append("&pageSize=").Append(pageSize.ToString(CultureInfo.InvariantCulture));
             // A null keyword is sent as an empty parameter and surrounding spaces are trimmed
