@@ -19,15 +19,31 @@ namespace CertGuard.Tests
         /// <summary>Answers the next skinned message box with the given result once it is open.</summary>
         internal static void AnswerNextMessageBox(DialogResult answer)
         {
+            OnNextForm(f => f.GetType().Name == "SkinMessageForm", f => f.DialogResult = answer);
+        }
+
+        /// <summary>Once a form that matches opens (modal dialogs included), runs act on it.</summary>
+        internal static void OnNextForm(Func<Form, bool> match, Action<Form> act)
+        {
             var timer = new Timer { Interval = 200 };
             timer.Tick += delegate
             {
-                var dlg = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "SkinMessageForm");
+                var dlg = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && match(f));
                 if (dlg == null) return;
                 timer.Stop();
-                dlg.DialogResult = answer;
+                act(dlg);
             };
             timer.Start();
+        }
+
+        internal static object Field(object o, string name)
+        {
+            return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
+        internal static void Call(object o, string name, params object[] args)
+        {
+            o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
         }
 
         [Fact]

@@ -23,5 +23,13 @@ namespace CertGuard.Tests
         }
 
         public static void Init() { }
+
+        /// <summary>The program's own configuration, loaded from the temporary home.</summary>
+        public static void InitApp()
+        {
+            if (CertGuard.App.AppServices.Config != null) return;
+            CertGuard.App.AppServices.Config = new ConfigService();
+            CertGuard.App.AppServices.Config.Load();
+        }
     }
 }

@@ -104,6 +104,7 @@ namespace CertGuard.App
 
         public static void ShowSettings()
         {
+            ShowMain();
             if (Main != null) Main.SelectPageByName("设置中心");
         }
 
@@ -163,6 +164,14 @@ namespace CertGuard.App
                         // A failed seed with no error text is not logged.
                         if (!CertGuard.Core.Services.DemoDataService.Seed(Cfg, out err) && !string.IsNullOrEmpty(err))
                             LogHelper.Warn("向导生成演示数据失败：" + err);
+                    }
+                    else if (f.ResultMode == CertGuard.App.Forms.WizardStartMode.Import)
+                    {
+                        ShowMain();
+                        Main.SelectPageByName("证照台账");
+                        foreach (Control pc in Main.Controls)
+                            foreach (Control page in pc.Controls)
+                                if (page is CertGuard.App.Pages.CertificatePage) ((CertGuard.App.Pages.CertificatePage)page).ImportFile();
                     }
 
                     if (Main != null) Main.RefreshAllPages();

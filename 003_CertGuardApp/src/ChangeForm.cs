@@ -232,6 +232,9 @@ namespace CertGuard.App
                 // both lists are capped at 500 entries.
                 List<Certificate> all = CertificateService.List(AppServices.Cfg, "", "active", 500);
                 if (all.Count == 0) all = CertificateService.List(AppServices.Cfg, "", "all", 500);
+                // A preset certificate that is not active (换证中, 已过期 …) is listed too, so it stays the one chosen.
+                Certificate preset = string.IsNullOrEmpty(_presetCertId) || all.Exists(x => x.Id == _presetCertId) ? null : CertificateService.Get(_presetCertId, AppServices.Cfg);
+                if (preset != null) all.Insert(0, preset);
                 for (int i = 0; i < all.Count; i++) { _certs.Add(all[i]); _cboCert.Items.Add(ItemText(all[i])); }
                 int idx = 0;
                 // An unmatched or empty preset id keeps the first entry selected.

@@ -367,7 +367,7 @@ namespace CertGuard.Core.Services
                     // 1. 更新证照：到期日 + 证书编号 + 发证日期，状态自动恢复正常（续证的核心要求）
                     Db.Exec(cn, tx,
                         "UPDATE certificate SET cert_no=@no,issue_date=@issue,expire_date=@exp,"
-                     + "is_perpetual=0,updated_at=@now,row_version=row_version+1 WHERE id=@id",
+                     + "is_perpetual=0,biz_status='active',updated_at=@now,row_version=row_version+1 WHERE id=@id",
                         Db.P("@no", newCertNo), Db.P("@issue", newIssue), Db.P("@exp", newExpire),
                         Db.P("@now", now), Db.P("@id", c.CertId));
 
@@ -398,7 +398,7 @@ namespace CertGuard.Core.Services
                     Db.Exec(cn, tx,
                         "UPDATE todo_item SET status='done',action='finish_renewal',handled_at=@now,handled_by=@by "
                       + "WHERE cert_id=@c AND status IN ('unread','read','processing')",
-                        Db.P("@now", now), Db.P("@by", c.ApproverName ?? "经办人"), Db.P("@c", c.CertId));
+                        Db.P("@now", now), Db.P("@by", string.IsNullOrEmpty(c.ApproverName) ? "经办人" : c.ApproverName), Db.P("@c", c.CertId));
                 });
 
                 // 4. 提醒节点要按新到期日重排（事务外做，它自带事务）

@@ -73,7 +73,7 @@ namespace CertGuard.Core.Services
                     "91350100MA2XK9Q23R", subjectParent,
                     "营业执照", "行政部", "张三", "13800000001", "福清市市场监督管理局",
                     today.AddYears(-3), null, true, false, null,
-                    "archive", "critical", "行政部保险柜 A-01", 0L,
+                    "archived", "critical", "行政部保险柜 A-01", 0L,
                     "正本在保险柜，副本在行政部。");
 
                 // The expiry dates are offsets from today (8, 30, 45, 92, 120, 150, 210, 260 days,
@@ -148,7 +148,7 @@ namespace CertGuard.Core.Services
                     "2024SR0456789", subjectParent,
                     "资质证书", "研发部", "孙七", "13800000004", "中国版权保护中心",
                     today.AddYears(-2), null, true, false, null,
-                    "archive", "normal", "研发部资料柜 D-01", 0L,
+                    "archived", "normal", "研发部资料柜 D-01", 0L,
                     "著作权长期有效，注意保留源程序存档。");
 
                 SeedOne(cfg, "安全生产许可证",

@@ -109,6 +109,17 @@ namespace CertGuard.Core.Services
             catch { return false; }
         }
 
+        /// <summary>托盘「静音 1 小时」写入的静音窗口是否覆盖当前时刻（弹窗与声音静默，待办照常记录）</summary>
+        static bool IsSilenced()
+        {
+            try
+            {
+                string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                return Db.Exists("SELECT 1 FROM reminder_silence WHERE from_at<=@n AND to_at>@n", Db.P("@n", now));
+            }
+            catch { return false; }
+        }
+
         /// <summary>重建证书的提醒计划（删旧、按到期日生成节点），编辑证书时调用</summary>
         public static void RebuildPlan(string certId, string expireDate, bool isPerpetual, AppConfig cfg)
         {
@@ -215,7 +226,7 @@ namespace CertGuard.Core.Services
                 int generated = 0;
                 ReminderHit lastHit = null;
                 string nowStr = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                bool quiet = IsQuiet(cfg);
+                bool quiet = IsQuiet(cfg) || IsSilenced();
 
                 foreach (DataRow row in plansDt.Rows)
                 {

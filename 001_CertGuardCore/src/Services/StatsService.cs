@@ -44,7 +44,9 @@ namespace CertGuard.Core.Services
         }
         public static System.Collections.Generic.List<CertGuard.Core.Models.StatRow> ByStatus()
         {
-            return Group("SELECT c.biz_status AS k, COUNT(1) AS v FROM certificate c WHERE c.is_deleted=0 GROUP BY k ORDER BY v DESC");
+            var rows = Group("SELECT c.biz_status AS k, COUNT(1) AS v FROM certificate c WHERE c.is_deleted=0 GROUP BY k ORDER BY v DESC");
+            foreach (var r in rows) r.Label = StatusText(r.Label);
+            return rows;
         }
         public static System.Collections.Generic.List<CertGuard.Core.Models.StatRow> BySubject()
         {

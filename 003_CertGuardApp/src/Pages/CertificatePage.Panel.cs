@@ -357,7 +357,7 @@ namespace CertGuard.App.Pages
             return s;
         }
 
-        private void ImportFile()
+        internal void ImportFile()
         {
             OpenFileDialog od = new OpenFileDialog();
             od.Filter = "Excel / CSV 文件|*.xlsx;*.csv;*.txt|Excel 工作簿|*.xlsx|CSV 文件|*.csv|所有文件|*.*";

@@ -213,7 +213,7 @@ namespace CertGuard.App.Pages
                 SkinMessageBox.Show("该证照已不存在，请重新体检。", "无忧证照管理系统");
                 return;
             }
-            using (var dlg = new CertificateEditForm(null, cert))
+            using (var dlg = new CertificateEditForm(cert))
             {
                 dlg.ShowDialog(FindForm());
             }

@@ -199,8 +199,8 @@ namespace CertGuard.App.Pages
             _btnCleanOld.Click += delegate
             {
                 int removed = BackupService.PurgeOld(AppServices.Cfg);
-                _lblDataHint.Text = removed > 0 ? "已清理 " + removed + " 个超出保留份数的旧备份。" : "没有需要清理的旧备份。";
                 RefreshData();
+                _lblDataHint.Text = removed > 0 ? "已清理 " + removed + " 个超出保留份数的旧备份。" : "没有需要清理的旧备份。";
             };
             _btnDemoSeed.Click += delegate { SeedDemo(); };
             _btnDemoClear.Click += delegate { ClearDemo(); };
