@@ -28,14 +28,15 @@ namespace CertGuard.App
             }
         }
 
-        /// <summary>已保存的注册码且仍能通过校验才算已注册。</summary>
+        /// <summary>已保存的注册码或授权文件仍能通过校验才算已注册。</summary>
         public static bool IsRegistered
         {
             get
             {
-                string serial = State("serial");
+                string serial = State("serial"), file = State("license_file");
                 string err;
-                return serial.Length > 0 && LicenseVerifier.VerifySerial(Branding.SoftCode, MachineCode, serial, out err);
+                return (serial.Length > 0 && LicenseVerifier.VerifySerial(Branding.SoftCode, MachineCode, serial, out err))
+                    || (file.Length > 0 && LicenseVerifier.VerifyFile(Branding.SoftCode, MachineCode, file, out err));
             }
         }
 
@@ -72,13 +73,13 @@ namespace CertGuard.App
         public static bool ActivateFile(string path, out string error)
         {
             if (!LicenseVerifier.VerifyFile(Branding.SoftCode, MachineCode, path, out error)) return false;
-            SetState("serial", System.IO.File.ReadAllText(path).Trim());
+            SetState("license_file", path);
             return true;
         }
 
         public static void Deactivate()
         {
-            Db.Execute("DELETE FROM license_state WHERE id='serial'");
+            Db.Execute("DELETE FROM license_state WHERE id IN ('serial','license_file')");
         }
 
         private static string State(string id)
