@@ -109,6 +109,7 @@ namespace CertGuard.Tests
             Assert.Equal(2, CertificateService.Get(c.Id, TestEnv.Cfg).AttachmentCount);
             Assert.Equal("复印件", items[0].TypeText);
             Assert.Equal(items[0].AbsolutePath, items[1].AbsolutePath);
+            Assert.Equal(items[0].ContentHash + ".png", Path.GetFileName(items[0].AbsolutePath));
             Assert.Equal(3, Db.Count("SELECT ref_count FROM attachment_blob WHERE content_hash=@h", Db.P("@h", items[0].ContentHash)));
 
             Assert.True(AttachmentService.Delete(items[0].Id, out err));

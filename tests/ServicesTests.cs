@@ -108,6 +108,8 @@ namespace CertGuard.Tests
             Assert.Contains("迎检台账打印证照", text);
             Assert.Contains("星海商贸", text);
             Assert.Contains("年度审核", text);
+            Assert.Contains(c.CertNo, text);
+            Assert.Contains(c.ExpireDate, text);
             CertificateService.Purge(c.Id);
         }
 

@@ -20,6 +20,7 @@ namespace CertGuard.App
         public static bool ForceExit;
         private static ApplicationContext _context;
         private static Mutex _mutex;
+        private static FileStream _instanceLock;
 
         [STAThread]
         private static int Main(string[] args)
@@ -37,7 +38,7 @@ namespace CertGuard.App
 
             bool created;
             _mutex = new Mutex(true, Branding.MutexName, out created);
-            if (!created)
+            if (!created || !LockInstanceFile())
             {
                 MessageBox.Show("无忧证照管理系统已在运行，请在托盘图标中打开。", Branding.SoftName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return 0;
@@ -59,6 +60,20 @@ namespace CertGuard.App
             Application.Run(_context);
             GC.KeepAlive(_mutex);
             return 0;
+        }
+
+        /// <summary>Mono 的命名 Mutex 只在本进程内可见：再锁住配置目录下一个文件的首字节，使单实例跨进程成立。</summary>
+        private static bool LockInstanceFile()
+        {
+            try
+            {
+                Directory.CreateDirectory(ConfigService.ConfigDirectory);
+                _instanceLock = new FileStream(Path.Combine(ConfigService.ConfigDirectory, "instance.lock"),
+                    FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                _instanceLock.Lock(0, 1);
+                return true;
+            }
+            catch (IOException) { return false; }
         }
 
         /// <summary>创建并连接各个部件（不进入消息循环）。</summary>
@@ -111,6 +126,8 @@ namespace CertGuard.App
             AppServices.SaveConfig();
             try { if (AppServices.Tray != null) AppServices.Tray.Dispose(); } catch { }
             try { if (AppServices.Main != null && !AppServices.Main.IsDisposed) AppServices.Main.Close(); } catch { }
+            // Mono 的 ExitThread 结束不了嵌套的模态循环（如在升级窗口里调用）：由 Main 启动的程序此时收尾已毕，直接结束进程。
+            if (_mutex != null && Application.OpenForms.Cast<Form>().Any(f => f.Modal)) Environment.Exit(0);
             if (_context != null) _context.ExitThread();
             else Application.Exit();
         }

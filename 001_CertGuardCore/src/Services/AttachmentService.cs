@@ -47,7 +47,9 @@ namespace CertGuard.Core.Services
                 byte[] data = File.ReadAllBytes(path);
                 string hash;
                 using (var sha = SHA256.Create()) hash = Hex(sha.ComputeHash(data));
-                string rel = Path.Combine(hash.Substring(0, 2), hash);
+                // 存储文件名 = 内容哈希 + 原扩展名，系统才能按类型打开；相同字节沿用已存的那一份。
+                string rel = Db.Scalar("SELECT storage_path FROM attachment_blob WHERE content_hash=@h", Db.P("@h", hash)) as string
+                    ?? Path.Combine(hash.Substring(0, 2), hash + Path.GetExtension(path));
                 string abs = Path.Combine(Db.AttachmentsDirectory, rel);
                 string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 if (!File.Exists(abs))

@@ -26,13 +26,12 @@ namespace CertGuard.Core.Services
         private static readonly object Gate = new object();
         private static bool _resolverSet;
 
-        /// <summary>可嵌入的中文 TrueType 字体：Windows 字体目录，或 Debian 的 fonts-droid-fallback。</summary>
+        /// <summary>可嵌入、含中文与西文字符的 TrueType 字体：Windows 字体目录，或 Debian 的 fonts-arphic-gbsn00lp。</summary>
         private static readonly string[] FontCandidates =
         {
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows) ?? "", "Fonts", "simhei.ttf"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows) ?? "", "Fonts", "simkai.ttf"),
-            "/usr/share/fonts/truetype/droid/DroidSansFallbackFull.ttf",
-            "/usr/share/fonts/truetype/droid/DroidSansFallback.ttf",
+            "/usr/share/fonts/truetype/arphic-gbsn00lp/gbsn00lp.ttf",
         };
 
         public static bool BuildLedger(AppConfig cfg, LedgerPrintOptions opt, out int rows, out string error)
@@ -43,7 +42,7 @@ namespace CertGuard.Core.Services
             {
                 if (opt == null || string.IsNullOrEmpty(opt.OutputPath)) { error = "请选择 PDF 保存位置"; return false; }
                 string fontPath = FontCandidates.FirstOrDefault(File.Exists);
-                if (fontPath == null) { error = "未找到可嵌入的中文字体（需要 Windows 字体目录中的黑体，或安装 fonts-droid-fallback）"; return false; }
+                if (fontPath == null) { error = "未找到可嵌入的中文字体（需要 Windows 字体目录中的黑体，或安装 fonts-arphic-gbsn00lp）"; return false; }
                 EnsureResolver(fontPath);
 
                 List<Certificate> list = CertificateService.List(cfg, "", "all", 0);
