@@ -52,9 +52,10 @@ namespace CertGuard.Core.Services
 
                 var doc = new PdfDocument();
                 doc.Info.Title = title + " 证照迎检台账";
-                var fTitle = new XFont(Family, 16, XFontStyleEx.Regular);
-                var fHead = new XFont(Family, 9, XFontStyleEx.Regular);
-                var fText = new XFont(Family, 8.5, XFontStyleEx.Regular);
+                var whole = new XPdfFontOptions(PdfFontEmbedding.EmbedCompleteFontFile);
+                var fTitle = new XFont(Family, 16, XFontStyleEx.Regular, whole);
+                var fHead = new XFont(Family, 9, XFontStyleEx.Regular, whole);
+                var fText = new XFont(Family, 8.5, XFontStyleEx.Regular, whole);
                 string[] heads = { "序号", "证照名称", "证照编号", "证照主体", "分类", "管理部门", "责任人", "发证机关", "到期日期", "状态", "附件" };
                 double[] widths = { 30, 120, 95, 100, 60, 60, 45, 90, 60, 50, 30 };
 
