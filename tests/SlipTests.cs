@@ -148,5 +148,84 @@ namespace CertGuard.Tests
                 Assert.StartsWith("换证中证照", cbo.SelectedItem);
             }
         }
+            /// <summary>Fills the edit form's required fields and the given expiry, then saves it as 「保存」 does.</summary>
+        private static string SaveNewInForm(CertificateEditForm f, string name, string expire, bool keepOpen)
+        {
+            ((SkinTextBox)Field(f, "_name")).Text = name;
+            ((SkinTextBox)Field(f, "_certNo")).Text = "NO-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            ((SkinTextBox)Field(f, "_expire")).Text = expire;
+            Call(f, "Save", keepOpen);
+            return (string)Field(f, "_certId");
+        }
+
+        [Fact]
+        public void DatesTypedInAnotherFormAreStoredAsIsoDates()
+        {
+            string id;
+            using (var f = new CertificateEditForm(null))
+            {
+                ((SkinTextBox)Field(f, "_issue")).Text = "2026/1/5";
+                id = SaveNewInForm(f, "日期归一证照", "20271231", false);
+            }
+            var c = CertificateService.Get(id, TestEnv.Cfg);
+            Assert.Equal("2027-12-31", c.ExpireDate);
+            Assert.Equal("2026-01-05", c.IssueDate);
+            using (var f = new ChangeForm(id, null))
+            {
+                ((SkinTextBox)Field(f, "_newExpire")).Text = "2029/3/1";
+                Call(f, "Save", false);
+            }
+            Assert.Equal("2029-03-01", ChangeService.ListByCert(id).Single().NewExpireDate);
+            CertificateService.Purge(id);
+        }
+
+        [Fact]
+        public void RestoredCertificateIsRemindedAgain()
+        {
+            var c = CoreTests.NewCert("回收站恢复证照", 7);
+            CertificateService.SoftDelete(c.Id);
+            CertificateService.Restore(c.Id);
+            ReminderEngine.CheckNow(TestEnv.Cfg);
+            Assert.True(Db.Exists("SELECT 1 FROM todo_item WHERE cert_id=@c", Db.P("@c", c.Id)));
+            CertificateService.Purge(c.Id);
+        }
+
+        [Fact]
+        public void EditingAnArchivedCertificateKeepsItsStatus()
+        {
+            var c = CoreTests.NewCert("归档证照", 100);
+            c.BizStatus = "archived";
+            string err;
+            Assert.True(CertificateService.Save(c, TestEnv.Cfg, out err));
+            using (var f = new CertificateEditForm(CertificateService.Get(c.Id, TestEnv.Cfg)))
+            {
+                ((SkinTextBox)Field(f, "_remark")).Text = "只改备注";
+                Call(f, "Save", false);
+            }
+            Assert.Equal("archived", CertificateService.Get(c.Id, TestEnv.Cfg).BizStatus);
+            CertificateService.Purge(c.Id);
+        }
+
+        [Fact]
+        public void LedgerColumnsFitTheGrid()
+        {
+            using (var page = new CertificatePage { Size = new System.Drawing.Size(1100, 700) })
+            {
+                var grid = (SkinDataList)Field(page, "_grid");
+                Call(page, "LayoutPage", 1100, 700);
+                Assert.True(grid.Columns.Sum(col => col.Width) <= grid.Width);
+            }
+        }
+
+        [Fact]
+        public void SaveAndContinueRetitlesTheBlankForm()
+        {
+            using (var f = new CertificateEditForm(null))
+            {
+                string id = SaveNewInForm(f, "保存并继续证照", DateTime.Today.AddYears(1).ToString("yyyy-MM-dd"), true);
+                Assert.Equal("新增证照 - 无忧证照管理系统", f.Text);
+                CertificateService.Purge(id);
+            }
+        }
     }
 }

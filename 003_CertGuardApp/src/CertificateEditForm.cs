@@ -26,7 +26,6 @@ namespace CertGuard.App
         private readonly Certificate _origin;   // null=新增
         private readonly Certificate _template; // 新增时用作预填
         private string _certId;                 // 新增保存后赋值
-        private bool _dirtyTitle;               // 记录是否已改过标题
 
         // ---------- 控件 ----------
         private SuggestBox _subject;
@@ -46,7 +45,7 @@ namespace CertGuard.App
         private readonly SkinToggleSwitch _perpetual = MkToggle();
         private readonly SkinToggleSwitch _needAnnual = MkToggle();
         private readonly SkinComboBox _importance = MkCombo(new string[] { "一般", "重要", "关键" });
-        private readonly SkinComboBox _status = MkCombo(new string[] { "生效中", "草稿", "换证中", "年审中", "挂失", "已过期", "已注销" });
+        private readonly SkinComboBox _status = MkCombo(new string[] { "生效中", "草稿", "换证中", "年审中", "挂失", "已过期", "待注销", "已注销", "已作废", "已归档" });
         private readonly SkinCheckBox[] _chips = new SkinCheckBox[8];
         private readonly SkinTextBox _customDays = MkText("如 45");
 
@@ -543,7 +542,10 @@ namespace CertGuard.App
                 case "年审中": return "annual";
                 case "挂失": return "lost";
                 case "已过期": return "expired";
+                case "待注销": return "to_cancel";
                 case "已注销": return "cancelled";
+                case "已作废": return "voided";
+                case "已归档": return "archived";
                 // Unselected or unrecognised text maps to "active", which matches the first status
                 // item.
                 default: return "active";
@@ -607,6 +609,13 @@ namespace CertGuard.App
             return DateTime.TryParse(s, out value);
         }
 
+        /// <summary>认得出的日期一律存为 yyyy-MM-dd（SQLite 的 date() 只认这种写法）；空值与认不出的原样返回。</summary>
+        internal static string DateText(string text)
+        {
+            DateTime value;
+            return TryDate(text, out value) ? value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : (text ?? "").Trim();
+        }
+
         private bool Fail(string message, Control focus)
         {
             _msg.Text = message;
@@ -634,14 +643,14 @@ namespace CertGuard.App
             c.OwnerName = _owner.Value;
             c.Phone = _phone.Text.Trim();
             c.IssuingAuthority = _auth.Text.Trim();
-            c.IssueDate = _issue.Text.Trim();
+            c.IssueDate = DateText(_issue.Text);
             c.IsPerpetual = _perpetual.Checked;
             // A perpetual licence is always stored with an empty expiry date, whatever the hidden
             // field still holds.
-            c.ExpireDate = c.IsPerpetual ? string.Empty : _expire.Text.Trim();
+            c.ExpireDate = c.IsPerpetual ? string.Empty : DateText(_expire.Text);
             c.NeedAnnualReview = _needAnnual.Checked;
             // The annual review date is kept only while annual review is required.
-            c.NextAnnualDate = c.NeedAnnualReview ? _annual.Text.Trim() : string.Empty;
+            c.NextAnnualDate = c.NeedAnnualReview ? DateText(_annual.Text) : string.Empty;
             c.KeepLocation = _keep.Text.Trim();
             c.Remark = _remark.Text.Trim();
             c.Importance = ImportanceKey();
@@ -733,11 +742,7 @@ namespace CertGuard.App
 
         private void UpdateTitle(string name)
         {
-            // The title is rewritten only once for the lifetime of the form. Later calls return
-            // immediately.
-            if (_dirtyTitle) return;
             Text = (string.IsNullOrEmpty(name) ? "新增证照" : "编辑证照 · " + name) + " - 无忧证照管理系统";
-            _dirtyTitle = true;
         }
 
         // =====================================================================

@@ -335,7 +335,8 @@ namespace CertGuard.App
             if (c0 == null) { Warn("请先选择要办理的证照"); return; }
             DateTime dt;
             // Apply date is required; the other dates may be blank but must parse when filled.
-            // TryParse uses the current culture, so formats other than yyyy-MM-dd can also pass.
+            // TryParse uses the current culture, so formats other than yyyy-MM-dd can also pass;
+            // they are stored as yyyy-MM-dd.
             if (!TryDate(_applyDate.Text, out dt)) { Warn("申请日期格式不正确，应为 2026-12-31"); return; }
             if (!string.IsNullOrWhiteSpace(_expectDate.Text) && !TryDate(_expectDate.Text, out dt)) { Warn("预计完成日期格式不正确，应为 2026-12-31"); return; }
             if (!string.IsNullOrWhiteSpace(_newIssue.Text) && !TryDate(_newIssue.Text, out dt)) { Warn("新发证日期格式不正确，应为 2026-12-31"); return; }
@@ -352,11 +353,11 @@ namespace CertGuard.App
             // on new orders.
             order.CertId = c0.Id;
             order.ChangeType = TypeKey();
-            order.ApplyDate = _applyDate.Text.Trim();
-            order.ExpectDate = _expectDate.Text.Trim();
+            order.ApplyDate = CertificateEditForm.DateText(_applyDate.Text);
+            order.ExpectDate = CertificateEditForm.DateText(_expectDate.Text);
             order.NewCertNo = _newCertNo.Text.Trim();
-            order.NewIssueDate = _newIssue.Text.Trim();
-            order.NewExpireDate = _newExpire.Text.Trim();
+            order.NewIssueDate = CertificateEditForm.DateText(_newIssue.Text);
+            order.NewExpireDate = CertificateEditForm.DateText(_newExpire.Text);
             order.ApproverName = _approver.Text.Trim();
             order.Remark = _remark.Text.Trim();
             decimal money;

@@ -361,8 +361,7 @@ namespace CertGuard.Core.Services
         {
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             Db.Execute("UPDATE certificate SET is_deleted=1,deleted_at=@t,updated_at=@t WHERE id=@id", Db.P("@t", now), Db.P("@id", id));
-            // Soft delete disables the reminder plans, but Restore does not re-enable them, so
-            // reminders stay off until the certificate is saved again.
+            // Soft delete disables the reminder plans; Restore enables them again.
             Db.Execute("UPDATE reminder_plan SET enabled=0 WHERE cert_id=@id", Db.P("@id", id));
             LogHelper.Info("移入回收站: " + id);
         }
@@ -371,6 +370,7 @@ namespace CertGuard.Core.Services
         {
             // Restore leaves updated_at unchanged.
             Db.Execute("UPDATE certificate SET is_deleted=0,deleted_at=NULL WHERE id=@id", Db.P("@id", id));
+            Db.Execute("UPDATE reminder_plan SET enabled=1 WHERE cert_id=@id AND is_deleted=0", Db.P("@id", id));
             LogHelper.Info("从回收站恢复: " + id);
         }
 

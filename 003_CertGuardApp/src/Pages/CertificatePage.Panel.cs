@@ -30,7 +30,7 @@ namespace CertGuard.App.Pages
             // Below 200 pixels the percentages would push most columns under the 44 pixel floor,
             // so the previous widths are kept.
             if (gridWidth < 200) return;
-            int[] pct = new int[10] { 20, 14, 21, 9, 8, 6, 9, 7, 8, 5 };
+            int[] pct = new int[10] { 20, 14, 14, 9, 8, 6, 9, 7, 8, 5 };
             int left = 0;
             for (int i = 0; i < _grid.Columns.Count && i < pct.Length; i++)
             {
