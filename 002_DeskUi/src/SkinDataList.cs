@@ -195,6 +195,7 @@ namespace DeskUi
             // rows of 30 with a header of 30 gives 334.
             int total = _headerH + Math.Max(0, _items.Count * _rowH) + 4;
             AutoScrollMinSize = new Size(0, total);
+            Invalidate();
         }
 
         public void SelectFirst()

@@ -369,7 +369,8 @@ namespace DeskUi
             set
             {
                 _preferSafeDefault = value;
-                // Only the default (Enter) button moves. With a single button, nothing changes.
+                // The default (Enter) button and the focus both move to the second, safe button. With a
+                // single button, nothing changes.
                 if (value && _buttons.Count > 1) { AcceptButton = _buttons[1]; ActiveControl = _buttons[1]; }
             }
         }

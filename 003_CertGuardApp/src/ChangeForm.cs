@@ -261,8 +261,8 @@ namespace CertGuard.App
                 // 123.45. Zero or negative leaves the box empty.
                 if (_origin.Amount > 0)
                     _cost.Text = ((decimal)_origin.Amount / 100m).ToString("0.00", CultureInfo.InvariantCulture);
-                // 非待办状态的办理单只读
-                bool editable = _origin.FlowStatus == "pending";
+                // 待审批、办理中的办理单可填写，其余只读
+                bool editable = _origin.FlowStatus == "pending" || _origin.FlowStatus == "doing";
                 SetEditable(editable);
                 if (!editable) _msg.Text = "该办理单当前状态为「" + _origin.StatusText + "」，内容只读。";
             }
@@ -378,8 +378,8 @@ namespace CertGuard.App
                 return;
             }
 
-            // 填了审批人则先记一次审批留痕
-            if (!string.IsNullOrWhiteSpace(order.ApproverName))
+            // 待审批的单子填了审批人则先记一次审批留痕（办理中的已审批过）
+            if (order.FlowStatus == "pending" && !string.IsNullOrWhiteSpace(order.ApproverName))
             {
                 string approveErr;
                 if (!ChangeService.Approve(order.Id, order.ApproverName, out approveErr) && !string.IsNullOrEmpty(approveErr))

@@ -44,14 +44,15 @@ namespace CertGuard.App
             Timer timer = new Timer();
             timer.Interval = 7000;
             timer.Tick += (a, b) => { timer.Stop(); f.Close(); };
-            // A click on the form itself, not on its labels, closes the popup and opens the
-            // reminder to-do page in the main window.
-            f.Click += (a, b) =>
+            // A click anywhere on the popup, its labels included, closes it and opens the reminder
+            // to-do page in the main window.
+            System.EventHandler open = (a, b) =>
             {
                 f.Close();
                 AppServices.ShowMain();
                 if (AppServices.Main != null) AppServices.Main.SelectPageByName("提醒待办");
             };
+            f.Click += open; t.Click += open; m.Click += open;
             // The timer is disposed on every close path, whether it was the timeout or a click.
             f.FormClosed += (a, b) => timer.Dispose();
             f.Show(owner);

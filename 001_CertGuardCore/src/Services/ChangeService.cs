@@ -173,7 +173,7 @@ namespace CertGuard.Core.Services
         // ================================================================
 
         /// <summary>
-        /// 登记办理单。没有 Id 就是新登记（待审批），有 Id 就是修改已有的待审批单子。
+        /// 登记办理单。没有 Id 就是新登记（待审批），有 Id 就是修改已有的待审批或办理中的单子。
         /// 重复提交不拦（「禁校验」），管理员凭证明自己把关。
         /// </summary>
         public static bool Save(CertChange c, out string error)
@@ -250,11 +250,11 @@ namespace CertGuard.Core.Services
                 {
                     CertChange old = Get(c.Id);
                     if (old == null) { error = "办理单不存在"; return false; }
-                    // Only pending orders may be edited. Once an order is approved or further
-                    // along, its values are fixed until it is completed or cancelled.
-                    if (old.FlowStatus != "pending")
+                    // Pending and approved (办理中) orders may be edited, so the new values can be
+                    // filled in before completion; completed and cancelled ones are fixed.
+                    if (old.FlowStatus != "pending" && old.FlowStatus != "doing")
                     {
-                        error = "该办理单已经" + old.StatusText + "，只有「待审批」状态可以修改";
+                        error = "该办理单已经" + old.StatusText + "，只有「待审批」「办理中」状态可以修改";
                         return false;
                     }
                     // The edit path does not touch cert_id, flow_status or the prev_* columns, so

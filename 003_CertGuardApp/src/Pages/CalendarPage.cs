@@ -58,12 +58,13 @@ namespace CertGuard.App.Pages
 
             Controls.Add(_cardCal);
             _cardCal.Controls.Add(_grid);
-            // Clicking a day may also change the grid's own month; only the selected date is
-            // copied back here.
+            // Clicking a greyed day of another month moves the grid to that month; the page then
+            // takes the month over and refreshes.
             _grid.DaySelected += (s, e) =>
             {
                 _selected = _grid.SelectedDate;
-                RefreshSide();
+                if (_grid.Month != _month) { _month = _grid.Month; RefreshCalendar(); }
+                else RefreshSide();
             };
 
             Controls.Add(_cardSide);
@@ -324,12 +325,15 @@ namespace CertGuard.App.Pages
 
             int soon = 0;
             int within30 = 0;
+            string dept = CurrentDept;
             for (int i = 0; i < _all.Count; i++)
             {
                 CalendarEntry e = _all[i];
-                // These counts read _all, so they ignore the department filter and every date
-                // except the selected one. Past dates are skipped; rd = 0 (today) counts in both
-                // totals, and every item in the 7-day count is also in the 30-day count.
+                // These counts read _all under the same department filter as the grid, over
+                // every date, not only the selected one. Past dates are skipped; rd = 0 (today)
+                // counts in both totals, and every item in the 7-day count is also in the 30-day
+                // count.
+                if (dept.Length > 0 && e.OrgName != dept) continue;
                 if (e.Date < DateTime.Today) continue;
                 int rd = (int)(e.Date.Date - DateTime.Today).TotalDays;
                 if (rd <= 7) soon++;

@@ -68,6 +68,7 @@ namespace CertGuard.App.Pages
             _cboStatus.SelectedIndexChanged += delegate { RefreshData(); };
             _txtKeyword.TextChanged += delegate { RefreshData(); };
             _btnNew.Click += delegate { NewChange(); };
+            _empty.ActionClicked += delegate { NewChange(); };
             _btnApprove.Click += delegate { Approve(); };
             _btnComplete.Click += delegate { Complete(); };
             _btnCancel.Click += delegate { Cancel(); };
@@ -146,10 +147,10 @@ namespace CertGuard.App.Pages
                 for (int i = 0; i < rows.Count; i++)
                 {
                     CertChange c = rows[i];
-                    // Empty dates and an empty approver show "—". The current expiry reads "长期"
-                    // only when a date exists and the certificate is perpetual.
+                    // Empty dates and an empty approver show "—". The current expiry of a perpetual
+                    // certificate, stored empty, reads "长期".
                     SkinDataItem item = new SkinDataItem(c.CertName, c.TypeText,
-                        string.IsNullOrEmpty(c.CurrentExpire) ? "—" : (c.IsPerpetual ? "长期" : c.CurrentExpire),
+                        c.IsPerpetual ? "长期" : (string.IsNullOrEmpty(c.CurrentExpire) ? "—" : c.CurrentExpire),
                         string.IsNullOrEmpty(c.ExpectDate) ? "—" : c.ExpectDate,
                         string.IsNullOrEmpty(c.NewExpireDate) ? "—" : c.NewExpireDate,
                         c.StatusText,
