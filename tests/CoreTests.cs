@@ -142,6 +142,15 @@ namespace CertGuard.Tests
             string err;
             Assert.True(ChangeService.Save(order, out err), err);
             Assert.Equal("pending", ChangeService.Get(order.Id).FlowStatus);
+            Assert.False(ChangeService.Complete(order.Id, TestEnv.Cfg, out err));
+            Assert.Equal("pending", ChangeService.Get(order.Id).FlowStatus);
+            order.NewIssueDate = "2027-9-5";
+            order.NewExpireDate = "2027-12-31";
+            Assert.True(ChangeService.Save(order, out err), err);
+            order.NewExpireDate = "2027-9-4";
+            Assert.False(ChangeService.Save(order, out err));
+            order.NewExpireDate = DateTime.Today.AddYears(3).ToString("yyyy-MM-dd");
+            Assert.True(ChangeService.Save(order, out err), err);
             Assert.True(ChangeService.Approve(order.Id, "", out err), err);
             Assert.Equal("经办人", ChangeService.Get(order.Id).ApproverName);
             Assert.True(ChangeService.Complete(order.Id, TestEnv.Cfg, out err), err);
@@ -161,12 +170,17 @@ namespace CertGuard.Tests
         public void DemoDataSeedAndClear()
         {
             string err;
+            if (DemoDataService.HasDemo) Assert.True(DemoDataService.Clear(TestEnv.Cfg, out err), err);
+            if (Db.Count("SELECT COUNT(1) FROM org_node WHERE name='研发部'") == 0)
+                Db.Execute("INSERT INTO org_node(id,name,node_type,created_at) VALUES('real_rd','研发部','department','2020-01-01 00:00:00')");
             Assert.True(DemoDataService.Seed(TestEnv.Cfg, out err), err);
             Assert.Equal(12, DemoDataService.Count());
             Assert.False(DemoDataService.Seed(TestEnv.Cfg, out err));
             Assert.True(Db.Count("SELECT COUNT(1) FROM todo_item WHERE cert_id IN (SELECT id FROM certificate WHERE source='demo')") > 0);
             Assert.True(DemoDataService.Clear(TestEnv.Cfg, out err), err);
             Assert.Equal(0, DemoDataService.Count());
+            Assert.Equal(1, Db.Count("SELECT COUNT(1) FROM org_node WHERE name='研发部'"));
+            Assert.Equal(0, Db.Count("SELECT COUNT(1) FROM org_node WHERE name='品质管理部'"));
         }
 
         [Fact]

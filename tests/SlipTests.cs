@@ -44,6 +44,7 @@ namespace CertGuard.Tests
             ReminderEngine.CheckNow(TestEnv.Cfg);
             var order = new CertChange { CertId = c.Id, NewExpireDate = DateTime.Today.AddYears(2).ToString("yyyy-MM-dd") };
             Assert.True(ChangeService.Save(order, out err));
+            Assert.True(ChangeService.Approve(order.Id, "", out err), err);
             Assert.True(ChangeService.Complete(order.Id, TestEnv.Cfg, out err), err);
             Assert.Equal("active", CertificateService.Get(c.Id, TestEnv.Cfg).BizStatus);
             Assert.Equal("经办人", Convert.ToString(Db.Scalar("SELECT handled_by FROM todo_item WHERE cert_id=@c AND status='done'", Db.P("@c", c.Id))));

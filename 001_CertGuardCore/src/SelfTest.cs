@@ -257,6 +257,7 @@ namespace CertGuard.Core
             // ---------- 九、台账 PDF / Excel 读回 / 体检 / 日期归一 ----------
             Group("打印 / 导入 / 体检");
             string tmp2 = Path.Combine(Path.GetTempPath(), "z03_selftest_g9");
+            string p9 = "";
             try
             {
                 if (!Directory.Exists(tmp2)) Directory.CreateDirectory(tmp2);
@@ -268,6 +269,7 @@ namespace CertGuard.Core
                 // This sample gets no attachment, so the health check below should report it as
                 // missing one.
                 CertificateService.Save(z9, cfg, out msg);
+                p9 = z9.Id;
                 var popt = new LedgerPrintOptions(); popt.OutputPath = pdfPath; popt.GroupBy = "department"; popt.Title = "自检单位";
                 int pdfRows;
                 bool pdfOk = PrintService.BuildLedger(cfg, popt, out pdfRows, out msg);
@@ -319,14 +321,12 @@ namespace CertGuard.Core
                 bool hrFound = false;
                 foreach (var it in hr.Items) if (it.Category == "缺附件" && it.CertName == z9.Name) hrFound = true;
                 Assert("体检能定位缺附件证照", hrFound, z9.Name);
-
-                // Purged here on success only; if an exception is thrown first, this sample is
-                // left in place.
-                CertificateService.Purge(z9.Id);
             }
             catch (Exception ex) { Assert("G9 执行异常", false, ex.Message); }
             finally
             {
+                // The sample is purged here, so it goes even when a step above throws.
+                if (!string.IsNullOrEmpty(p9)) CertificateService.Purge(p9);
                 try { if (Directory.Exists(tmp2)) Directory.Delete(tmp2, true); } catch { }
             }
 

@@ -18,10 +18,10 @@ namespace CertGuard.App
     internal sealed class ChangeForm : Form
     {
         /// <summary>
-        /// Null means a new order; otherwise the order being reopened, whose stored copy is
-        /// reloaded on save.
+        /// Null means a new order; otherwise the order being reopened, or the new order once it
+        /// has been saved, whose stored copy is reloaded on save.
         /// </summary>
-        private readonly CertChange _origin;
+        private CertChange _origin;
         private readonly string _presetCertId;
         /// <summary>
         /// True only after Complete succeeds; a plain save leaves it false while still returning
@@ -369,6 +369,7 @@ namespace CertGuard.App
             string err;
             // Saving comes first so a new order has an Id before Approve and Complete use it.
             if (!ChangeService.Save(order, out err)) { Warn(err); return; }
+            if (_origin == null) _origin = order;
 
             if (!complete)
             {
@@ -378,8 +379,8 @@ namespace CertGuard.App
                 return;
             }
 
-            // 待审批的单子填了审批人则先记一次审批留痕（办理中的已审批过）
-            if (order.FlowStatus == "pending" && !string.IsNullOrWhiteSpace(order.ApproverName))
+            // 待审批的单子先记一次审批留痕（审批人留空记为经办人；办理中的已审批过）
+            if (order.FlowStatus == "pending")
             {
                 string approveErr;
                 if (!ChangeService.Approve(order.Id, order.ApproverName, out approveErr) && !string.IsNullOrEmpty(approveErr))

@@ -45,9 +45,11 @@ namespace CertGuard.Core.Configuration
                 }
                 catch (Exception ex)
                 {
-                    // A read or parse failure falls through to the defaults. The Save below then
-                    // overwrites the unreadable file unless the session is read-only.
+                    // A read or parse failure falls through to the defaults. The unreadable file is
+                    // first kept as config.json.bak, since the Save below overwrites it unless the
+                    // session is read-only.
                     LogHelper.Error($"读取配置失败，使用默认配置: {ex.Message}");
+                    try { if (!ReadOnlySession) File.Copy(ConfigFile, ConfigFile + ".bak", true); } catch { }
                 }
             }
 

@@ -120,9 +120,10 @@ namespace CertGuard.Core.Plugins
                 }
             }
             // Commands are cleared along with plugins, so a later Load starts with an empty
-            // command list.
+            // command list; the container and the plugin parts it holds are released.
             _loaded.Clear();
             _commands.Clear();
+            if (_container != null) { _container.Dispose(); _container = null; }
         }
 
         public IEnumerable<Lazy<IPlugin, IPluginMetadata>> LoadedPlugins { get { return _loaded; } }

@@ -204,10 +204,10 @@ namespace CertGuard.Core.Services
             // 新到期日不能早于新发证日
             if (!string.IsNullOrEmpty(c.NewExpireDate) && !string.IsNullOrEmpty(c.NewIssueDate))
             {
-                // This is an ordinal string comparison, so it gives date order only when both
-                // values use the same zero-padded yyyy-MM-dd form. Equal dates are rejected as
-                // well as earlier ones.
-                if (string.CompareOrdinal(c.NewExpireDate, c.NewIssueDate) <= 0)
+                // Both dates parsed above and are compared as dates, whatever form they were
+                // typed in. Equal dates are rejected as well as earlier ones.
+                DateTime issued;
+                if (DateTime.TryParse(c.NewExpireDate, out dt) && DateTime.TryParse(c.NewIssueDate, out issued) && dt <= issued)
                 {
                     error = "新到期日期必须晚于新发证日期"; return false;
                 }
@@ -310,12 +310,13 @@ namespace CertGuard.Core.Services
                         Db.P("@id", Guid.NewGuid().ToString("N")), Db.P("@r", requestId),
                         Db.P("@op", "极简流程：由 " + approverName + " 确认后转入办理"), Db.P("@now", now));
                     // The WHERE clause checks flow_status='pending' again inside the transaction.
-                    // If the order has left pending since the Get above, no row is updated, but
-                    // the approval request and step are still written.
-                    Db.Exec(cn, tx,
+                    // If the order has left pending since the Get above, no row is updated and
+                    // the approval request and step are rolled back with it.
+                    if (Db.Exec(cn, tx,
                         "UPDATE lifecycle_event SET flow_status='doing',approval_id=@a,"
                      + "approver_name=@by,approved_at=@now WHERE id=@id AND flow_status='pending'",
-                        Db.P("@a", requestId), Db.P("@by", approverName), Db.P("@now", now), Db.P("@id", id));
+                        Db.P("@a", requestId), Db.P("@by", approverName), Db.P("@now", now), Db.P("@id", id)) == 0)
+                        throw new InvalidOperationException("办理单已不是「待审批」");
                 });
                 LogHelper.Info("办理单审批通过：" + id + " by " + approverName);
                 return true;
@@ -333,8 +334,9 @@ namespace CertGuard.Core.Services
             error = null;
             CertChange c = Get(id);
             if (c == null) { error = "办理单不存在"; return false; }
-            // Only completed and cancelled are refused here, so a pending order can be completed
-            // without passing through Approve.
+            // A pending order has to pass through Approve first, so every completed order has an
+            // approval record.
+            if (c.FlowStatus == "pending") { error = "该办理单还未审批，请先审批通过"; return false; }
             if (c.FlowStatus == "completed") { error = "该办理单已完成"; return false; }
             if (c.FlowStatus == "cancelled") { error = "该办理单已取消"; return false; }
             if (string.IsNullOrEmpty(c.NewExpireDate))

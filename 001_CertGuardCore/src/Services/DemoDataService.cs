@@ -246,7 +246,7 @@ namespace CertGuard.Core.Services
                 List<string> ids = new List<string>();
                 // Rows already soft-deleted are matched here as well because there is no
                 // is_deleted filter, unlike Count, so clearing also removes deleted sample rows.
-                System.Data.DataTable dt = Db.Query("SELECT id FROM certificate WHERE source=@s", Db.P("@s", SourceTag));
+                System.Data.DataTable dt = Db.Query("SELECT id,subject_id,owner_user_id,org_id,created_at FROM certificate WHERE source=@s", Db.P("@s", SourceTag));
                 for (int i = 0; i < dt.Rows.Count; i++) ids.Add(Convert.ToString(dt.Rows[i][0]));
 
                 foreach (string id in ids)
@@ -273,11 +273,16 @@ namespace CertGuard.Core.Services
                 }
 
                 /// 同时把演示主体 / 责任人 / 组织 也清掉（演示用的基础字典也要一并退场）。
-                Db.Execute("DELETE FROM cert_subject WHERE name IN ('示例科技集团','示例科技东区分部') AND id NOT IN (SELECT subject_id FROM certificate WHERE subject_id IS NOT NULL)");
-                // Sample users are kept while any remaining certificate still points at them as
-                // owner, so a real record that reuses one of these names is left intact.
-                Db.Execute("DELETE FROM sys_user WHERE display_name IN ('张三','李四','赵六','孙七') AND id NOT IN (SELECT owner_user_id FROM certificate WHERE owner_user_id IS NOT NULL)");
-                Db.Execute("DELETE FROM org_node WHERE name IN ('行政部','品质管理部','生产部','研发部') AND id NOT IN (SELECT org_id FROM certificate WHERE org_id IS NOT NULL)");
+                // Only records created in the same save as a sample certificate (same created_at)
+                // are candidates, and they are kept while any remaining certificate still points
+                // at them, so a real record that reuses one of these names is left intact.
+                for (int i = 0; i < dt.Rows.Count; i++)
+                {
+                    string at = Convert.ToString(dt.Rows[i]["created_at"]);
+                    Db.Execute("DELETE FROM cert_subject WHERE id=@id AND created_at=@at AND name IN ('示例科技集团','示例科技东区分部') AND id NOT IN (SELECT subject_id FROM certificate WHERE subject_id IS NOT NULL)", Db.P("@id", Convert.ToString(dt.Rows[i]["subject_id"])), Db.P("@at", at));
+                    Db.Execute("DELETE FROM sys_user WHERE id=@id AND created_at=@at AND display_name IN ('张三','李四','赵六','孙七') AND id NOT IN (SELECT owner_user_id FROM certificate WHERE owner_user_id IS NOT NULL)", Db.P("@id", Convert.ToString(dt.Rows[i]["owner_user_id"])), Db.P("@at", at));
+                    Db.Execute("DELETE FROM org_node WHERE id=@id AND created_at=@at AND name IN ('行政部','品质管理部','生产部','研发部') AND id NOT IN (SELECT org_id FROM certificate WHERE org_id IS NOT NULL)", Db.P("@id", Convert.ToString(dt.Rows[i]["org_id"])), Db.P("@at", at));
+                }
 
                 LogHelper.Info("已清除演示数据 " + ids.Count + " 条");
                 return true;

@@ -54,7 +54,7 @@ namespace CertGuard.Core.Services
     public class UpdateService
     {
         /// <summary>主程序固定升级地址。联调可用环境变量 ELMEREX_UPDATE_URL 覆盖。</summary>
-        public const string DefaultUrl = "http://updates.example/dt/update/check";
+        public const string DefaultUrl = "https://updates.example/dt/update/check";
         /// <summary>联调用：设置本环境变量可改用另一台升级服务。正式发布请勿设置，以固定地址为准。</summary>
         const string UrlEnv = "ELMEREX_UPDATE_URL";
         /// <summary>联调/离线开关：设置为非空、非 0、非 false、非 off 的值即关闭在线升级，提示「已被本地关闭」。</summary>
@@ -576,7 +576,8 @@ namespace CertGuard.Core.Services
                     return Encoding.UTF8.GetString(buf, 0, total);
                 }
             }
-            catch { return ""; }
+            // 读响应时超时或断线要如实上报，不能当成「服务器没有返回内容」。
+            catch (IOException ex) { throw ex.InnerException as WebException ?? new WebException(ex.Message, ex, WebExceptionStatus.ReceiveFailure, null); }
         }
         /// <summary>把 WebException 翻译成用户能看懂的大白话，供界面直接显示。</summary>
         static string Reason(WebException ex)

@@ -178,8 +178,8 @@ namespace CertGuard.App.Pages
         }
 
         /// <summary>
-        /// Approve is only for pending rows. Complete and cancel accept pending or doing rows, so a
-        /// row may be completed without approval.
+        /// Approve is only for pending rows. Complete and cancel accept pending or doing rows; a
+        /// pending row is approved on its way to completion.
         /// </summary>
         private void UpdateButtons()
         {
@@ -275,6 +275,13 @@ namespace CertGuard.App.Pages
                 + "\r\n\r\n完成后会重建到期提醒并记录本次变更。";
             if (!SkinMessageBox.Confirm(summary, "办理完成")) return;
             string msg;
+            // A pending order is approved first, by the approver Approve would record.
+            if (c.FlowStatus == "pending" && !ChangeService.Approve(c.Id, !string.IsNullOrWhiteSpace(c.ApproverName) ? c.ApproverName
+                : (!string.IsNullOrWhiteSpace(c.OwnerName) ? c.OwnerName : Environment.UserName), out msg))
+            {
+                SkinMessageBox.Show(msg ?? "审批失败", "无忧证照管理系统");
+                return;
+            }
             if (!ChangeService.Complete(c.Id, AppServices.Cfg, out msg))
             {
                 SkinMessageBox.Show(msg ?? "办理完成失败", "无忧证照管理系统");

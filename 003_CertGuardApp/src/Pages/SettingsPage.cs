@@ -373,7 +373,7 @@ namespace CertGuard.App.Pages
                 _lblVersion.Text = "版本 V1.0.5 · Z03 · CertGuard";
                 _lblLicense.Text = "授权状态：" + LicenseService.Summary;
                 _lblMachine.Text = "机器码：" + LicenseService.MachineCode;
-                _lblAboutHint.Text = "数据位置：" + Db.DatabasePath + "\r\n升级检测：http://updates.example/check";
+                _lblAboutHint.Text = "数据位置：" + Db.DatabasePath + "\r\n升级检测：https://updates.example/check";
                 _lblDataHint.Text = "备份目录：" + BackupService.Root(c) + "\r\n每份备份含 manifest 与 SHA256 校验，可在重装系统或换机时一键还原。";
             }
             finally { _loading = false; }
