@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -63,6 +64,51 @@ namespace CertGuard.Tests
             var args = new KeyEventArgs(Keys.Return);
             typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(inner, new object[] { args });
             Assert.True(args.SuppressKeyPress);
+        }
+
+        [Fact]
+        public void DataListKeepsSelectionAndHeaderWhenRowsMove()
+        {
+            using (var form = new Form { Width = 300, Height = 200 })
+            {
+                var list = new SkinDataList { Dock = DockStyle.Fill };
+                list.Columns.Add(new SkinDataColumn { Text = "名称" });
+                form.Controls.Add(list);
+                for (int i = 0; i < 20; i++) list.Add(new SkinDataItem("第" + i + "行"));
+                form.Show();
+                list.SelectedIndex = 5;
+                var item = list.SelectedItem;
+                list.RemoveAt(0);
+                Assert.Same(item, list.SelectedItem);
+                list.SelectedIndex = -1;
+
+                // Row 4 spans 150..180 in the content, header 30 high: scrolled to 135 it is half under the header.
+                list.AutoScrollPosition = new Point(0, 135);
+                list.SelectedIndex = 4;
+                Assert.Equal(120, -list.AutoScrollPosition.Y);
+
+                list.AutoScrollPosition = new Point(0, 135);
+                using (var bmp = new Bitmap(list.ClientSize.Width, list.ClientSize.Height))
+                using (var g = Graphics.FromImage(bmp))
+                {
+                    typeof(SkinDataList).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(list, new object[] { new PaintEventArgs(g, new Rectangle(Point.Empty, bmp.Size)) });
+                    Assert.Equal(UITheme.Current.AppBg.ToArgb(), bmp.GetPixel(bmp.Width - 20, 20).ToArgb());
+                }
+            }
+        }
+
+        [Fact]
+        public void PlusIconStaysInItsCell()
+        {
+            using (var bmp = new Bitmap(40, 40))
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.White);
+                SkinIcon.DrawPlus(g, new Rectangle(20, 0, 14, 14), Color.Black);
+                Assert.NotEqual(Color.White.ToArgb(), bmp.GetPixel(26, 8).ToArgb());
+                Assert.Equal(Color.White.ToArgb(), bmp.GetPixel(26, 25).ToArgb());
+            }
         }
 
         [Fact]

@@ -23,8 +23,8 @@ namespace DeskUi
         {
             get { return _width; }
             // Stores the 96 dpi value as the base and the scaled pixel value as the runtime width.
-            // Zero or less means flexible width, and a previous base width is kept.
-            set { if (value > 0) _baseWidth = value; _width = value > 0 ? UiDpi.S(_scale, value) : 0; }
+            // Zero or less means flexible width and clears the base width as well.
+            set { _baseWidth = Math.Max(0, value); _width = value > 0 ? UiDpi.S(_scale, value) : 0; }
         }
 
         /// <summary>Width at 96 dpi, for Designer round-trip — always the unscaled value.</summary>
@@ -182,8 +182,9 @@ namespace DeskUi
         {
             if (index < 0 || index >= _items.Count) return;
             _items.RemoveAt(index);
-            // Removing an item keeps the selection index in range, but does not raise
-            // SelectionChanged.
+            // Removing an item keeps the same item selected (or the selection index in range),
+            // but does not raise SelectionChanged.
+            if (index < _sel) _sel--;
             if (_sel >= _items.Count) _sel = _items.Count - 1;
             UpdateScroll();
             Invalidate();
@@ -231,7 +232,7 @@ namespace DeskUi
             }
             catch { }
             // Scrolling up puts the row's top just under the header.
-            if (yTop < scroll) AutoScrollPosition = new Point(0, yTop - _headerH);
+            if (yTop < scroll + _headerH) AutoScrollPosition = new Point(0, yTop - _headerH);
             else if (yBottom > scroll + ClientSize.Height)
             {
                 // Cap by the item top so a tall client (rows not filling it) never
@@ -392,7 +393,8 @@ namespace DeskUi
             else
             {
                 // Painting starts at the first row scrolled into view and stops once rows pass the
-                // bottom edge.
+                // bottom edge. Rows are clipped below the header.
+                g.SetClip(new Rectangle(0, _headerH, ClientSize.Width, Math.Max(0, Height - _headerH)));
                 int firstVisible = Math.Max(0, scroll / _rowH);
                 for (int i = firstVisible; i < _items.Count; i++)
                 {

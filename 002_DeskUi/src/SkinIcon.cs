@@ -16,7 +16,7 @@ namespace DeskUi
             using (var p = new Pen(c, 2f))
             {
                 g.DrawLine(p, r.Left + 4, r.Top + 7, r.Right - 3, r.Top + 7);
-                g.DrawLine(p, r.Left + 6, r.Top + 5, r.Left + 6, r.Right - 4);
+                g.DrawLine(p, r.Left + 6, r.Top + 5, r.Left + 6, r.Bottom - 4);
             }
         }
 

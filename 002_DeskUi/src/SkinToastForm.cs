@@ -179,7 +179,7 @@ namespace DeskUi
                 TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
             int textBlock = titleH + (titleH > 0 ? 4 : 0) + bodySize.Height;
             int top = (Height - textBlock) / 2;
-            int chipY = top + Math.Max(0, (Math.Min(textBlock, CHIP) - CHIP) / 2);
+            int chipY = top + (Math.Min(textBlock, CHIP) - CHIP) / 2;
             Rectangle chip = new Rectangle(PAD, chipY, CHIP, CHIP);
             using (SolidBrush glow = new SolidBrush(UITheme.Mix(p.Surface, tone, 0.14)))
                 g.FillEllipse(glow, chip);

@@ -319,8 +319,7 @@ namespace DeskUi
         /// <summary>
         /// Safe to call again on every skin switch: the Paint handler is attached only the first
         /// time a form is seen, and the caption colour and corner preference are re-sent on each
-        /// call. The set keeps a strong reference to every form passed in, and nothing shown ever
-        /// removes one.
+        /// call. The set keeps each form passed in until that form is disposed.
         /// </summary>
         public static void ApplyWindowChrome(Form form)
         {
@@ -329,6 +328,7 @@ namespace DeskUi
             if (!ChromedForms.Contains(form))
             {
                 ChromedForms.Add(form);
+                form.Disposed += delegate { ChromedForms.Remove(form); };
                 // The handler reads Current on each paint instead of capturing p, so after a skin
                 // switch a repaint alone picks up the new gradient without attaching the handler
                 // again.
