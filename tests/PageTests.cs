@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using CertGuard.App;
 using CertGuard.App.Pages;
+using CertGuard.Core.Data;
 using CertGuard.Core.Models;
 using CertGuard.Core.Services;
 using DeskUi;
@@ -70,6 +71,10 @@ namespace CertGuard.Tests
                 var dept = (SkinComboBox)Field(page, "_cboDept");
                 dept.SelectedIndex = dept.Items.IndexOf("日历乙部");
                 Assert.StartsWith("未来 7 天 0 项，未来 30 天 0 项", ((SkinLabel)Field(page, "_lblSideHint")).Text);
+                Db.Execute("ALTER TABLE certificate RENAME TO certificate_away");
+                try { page.RefreshData(); }
+                finally { Db.Execute("ALTER TABLE certificate_away RENAME TO certificate"); }
+                Assert.StartsWith("加载日历数据失败", ((SkinLabel)Field(page, "_lblSideHint")).Text);
             }
             CertificateService.Purge(soon.Id);
             CertificateService.Purge(later.Id);
@@ -103,6 +108,26 @@ namespace CertGuard.Tests
                 Assert.True(f.Completed);
             }
             Assert.Equal(expire, CertificateService.Get(c.Id, TestEnv.Cfg).ExpireDate);
+            CertificateService.Purge(c.Id);
+        }
+
+        [Fact]
+        public void FailedCompletionDoesNotRegisterTheOrderTwice()
+        {
+            var c = CoreTests.NewCert("完成失败证照", 20);
+            Db.Execute("CREATE TRIGGER fail_completion BEFORE UPDATE OF cert_no ON certificate WHEN NEW.cert_no='完成失败' BEGIN SELECT RAISE(ABORT,'拒绝'); END");
+            try
+            {
+                using (var f = new ChangeForm(c.Id, null))
+                {
+                    ((SkinTextBox)Field(f, "_newCertNo")).Text = "完成失败";
+                    Call(f, "Save", true);
+                    Call(f, "Save", true);
+                    Assert.False(f.Completed);
+                }
+                Assert.Single(ChangeService.ListByCert(c.Id));
+            }
+            finally { Db.Execute("DROP TRIGGER fail_completion"); }
             CertificateService.Purge(c.Id);
         }
 

@@ -171,6 +171,7 @@ namespace CertGuard.Tests
             var c = CertificateService.Get(id, TestEnv.Cfg);
             Assert.Equal("2027-12-31", c.ExpireDate);
             Assert.Equal("2026-01-05", c.IssueDate);
+            Assert.False(string.IsNullOrEmpty(c.ReminderOffsets));
             using (var f = new ChangeForm(id, null))
             {
                 ((SkinTextBox)Field(f, "_newExpire")).Text = "2029/3/1";

@@ -130,10 +130,10 @@ namespace CertGuard.App
                     // Icon picks the frame nearest the requested size; for example, size 88 asks
                     // for 96 and scales down to 88 instead of stretching a smaller frame.
                     using (var icon = new Icon(ico, src, src))
+                    using (var bmp = icon.ToBitmap())               // 32bpp ARGB，Alpha 已正确提取
                     {
-                        var bmp = icon.ToBitmap();                  // 32bpp ARGB，Alpha 已正确提取
                         // The scaled copy is returned; the intermediate bitmap from ToBitmap is
-                        // not disposed here.
+                        // disposed here.
                         return new Bitmap(bmp, new Size(size, size)); // 高清缩放
                     }
                 }
@@ -196,6 +196,8 @@ namespace CertGuard.App
                 if (File.Exists(path)) pic.Image = new Bitmap(path);
             }
             catch { }
+            // The image (and its file lock) goes with the window.
+            pic.Disposed += delegate { if (pic.Image != null) pic.Image.Dispose(); };
             pay.Controls.Add(pic);
             UiKit.Label(pay, "微信赞赏", SkinLabelStyle.Subtitle, 132, 18, 200, 24);
             var desc = UiKit.Label(pay, "您的支持是持续更新的动力；\r\n如需定制功能或行业版本，欢迎直接联系作者。",

@@ -83,8 +83,8 @@ namespace CertGuard.App
                 if (Main == null || Main.IsDisposed) Main = new MainForm();
                 if (!Main.Visible) Main.Show();
                 // Restore the window from minimized before activating it, so it actually comes to
-                // the front.
-                Main.WindowState = FormWindowState.Normal;
+                // the front; a maximized window stays maximized.
+                if (Main.WindowState == FormWindowState.Minimized) Main.WindowState = FormWindowState.Normal;
                 Main.Activate();
                 Main.RefreshAllPages();
             }

@@ -383,10 +383,11 @@ namespace CertGuard.App
                     _certNo.Text = string.Empty;
                     SelectText(_status, "生效中");
                     // The template's reminder scheme is applied only if it has one. Otherwise the
-                    // chips keep their initial state.
+                    // default scheme is ticked below, as 保存并继续 does for the next record.
                     if (!string.IsNullOrEmpty(_template.ReminderOffsets))
                         LoadOffsets(_template.ReminderOffsets, cfg == null ? "365,180,90,30,15,7,3,1" : cfg.DefaultReminderOffsets);
                 }
+                if (_template == null || string.IsNullOrEmpty(_template.ReminderOffsets)) ApplyDefaultOffsets();
 
                 // This guarantees that both combos have a selection, because ImportanceKey and
                 // StatusKey read SelectedItem.
@@ -488,8 +489,8 @@ namespace CertGuard.App
             List<int> list = new List<int>();
             for (int i = 0; i < _chips.Length; i++) if (_chips[i].Checked) list.Add(ChipDays[i]);
             // The custom days are added to the ticked chips rather than replacing them, which is
-            // what the hint label promises.
-            list.AddRange(ParseDays(_customDays.Text));
+            // what the hint label promises; a day already ticked is not added twice.
+            foreach (int d in ParseDays(_customDays.Text)) if (!list.Contains(d)) list.Add(d);
             // The saved scheme is a descending comma list. For example, ticking 30 and 7 with
             // custom "45" gives "45,30,7".
             list.Sort();

@@ -68,6 +68,9 @@ namespace CertGuard.App
             catch (Exception ex)
             {
                 LastError = DescribeNetworkError(ex);
+                // An HTTP error status carries a response whose connection is released here.
+                WebException web = ex as WebException;
+                if (web != null && web.Response != null) web.Response.Close();
                 return result;
             }
 

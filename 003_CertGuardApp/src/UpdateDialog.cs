@@ -89,11 +89,13 @@ namespace CertGuard.App
                     _bar.Maximum = total > Int32.MaxValue ? Int32.MaxValue : (int)total;
                     _bar.Value = done > Int32.MaxValue ? Int32.MaxValue : (int)done;
                 })); } catch { } },
-                () => false,
+                () => IsDisposed,
                 r => {
                     Action a = () =>
                     {
                         string err;
+                        // Closing the dialog (稍后) cancels the download and launches nothing.
+                        if (IsDisposed) return;
                         if (r == null || !r.Ok) { _msg.Text = "下载失败：" + (r == null ? "无结果" : r.Message); _go.Enabled = true; return; }
                         if (!AppServices.Update.LaunchInstaller(r.Path, out err)) { _msg.Text = "启动安装失败：" + err; _go.Enabled = true; return; }
                         // The application exits only after the installer has launched

@@ -343,7 +343,7 @@ namespace CertGuard.App.Forms
             _btnBack.CornerRadius = 8;
             _btnBack.Font = UITheme.ButtonFont;
             _btnBack.Cursor = Cursors.Hand;
-            _btnBack.Bounds = new Rectangle(518, 456, 100, 36);
+            _btnBack.Bounds = new Rectangle(500, 456, 100, 36);
             // GotoStep clamps the index. Back is also disabled on step 0.
             _btnBack.Click += (a, b) => GotoStep(_step - 1);
             Controls.Add(_btnBack);

@@ -40,6 +40,8 @@ namespace CertGuard.App.Pages
 
         private DateTime _month = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
         private DateTime _selected = DateTime.Today;
+        private bool _loadingDepts;          // LoadDeptOptions 重填部门时不再触发 RefreshData
+        private string _loadError = "";      // LoadEntries 的失败说明，RefreshSide 显示它而不是统计
 
         // 全部到期条目（按 date 分桶）
         private readonly Dictionary<DateTime, List<CalendarEntry>> _byDate = new Dictionary<DateTime, List<CalendarEntry>>();
@@ -89,8 +91,8 @@ namespace CertGuard.App.Pages
                 RefreshCalendar();
             };
             // Changing the department reloads entries and options and rebuilds the buckets with
-            // the new filter.
-            _cboDept.SelectedIndexChanged += (a, b) => RefreshData();
+            // the new filter. Refilling the options inside RefreshData does not start another one.
+            _cboDept.SelectedIndexChanged += (a, b) => { if (!_loadingDepts) RefreshData(); };
         }
 
         protected override void LayoutPage(int w, int h)
@@ -158,14 +160,17 @@ namespace CertGuard.App.Pages
             _cboDept.Items.Add("全部部门");
             for (int i = 0; i < depts.Count; i++) _cboDept.Items.Add(depts[i]);
             int idx = keep == null ? 0 : _cboDept.Items.IndexOf(keep);
-            _cboDept.SelectedIndex = idx < 0 ? 0 : idx;
+            _loadingDepts = true;
+            try { _cboDept.SelectedIndex = idx < 0 ? 0 : idx; }
+            finally { _loadingDepts = false; }
         }
 
         private void LoadEntries()
         {
             // The list is cleared before loading, so a failure part-way leaves only the entries
-            // added before the exception.
+            // added before the exception, and the side panel shows the failure.
             _all.Clear();
+            _loadError = "";
             try
             {
                 // 取全部证照（日历上要把已到期项也展示，因此状态取 all）
@@ -214,7 +219,7 @@ namespace CertGuard.App.Pages
             }
             catch (Exception ex)
             {
-                _lblSideHint.Text = "加载日历数据失败：" + ex.Message;
+                _loadError = "加载日历数据失败：" + ex.Message;
             }
         }
 
@@ -339,7 +344,7 @@ namespace CertGuard.App.Pages
                 if (rd <= 7) soon++;
                 if (rd <= 30) within30++;
             }
-            _lblSideHint.Text = "未来 7 天 " + soon + " 项，未来 30 天 " + within30 + " 项。\r\n点日期查看当天要办的事；红底为已逾期，需优先处理。";
+            _lblSideHint.Text = _loadError.Length > 0 ? _loadError : "未来 7 天 " + soon + " 项，未来 30 天 " + within30 + " 项。\r\n点日期查看当天要办的事；红底为已逾期，需优先处理。";
         }
 
         private static string StatusOf(CalendarEntry e)

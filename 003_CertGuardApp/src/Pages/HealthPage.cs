@@ -227,9 +227,10 @@ namespace CertGuard.App.Pages
         private void ExportReport()
         {
             if (_report == null) { SkinMessageBox.Show("请先执行一次体检。", "无忧证照管理系统"); return; }
+            SaveFileDialog dlg = null;
             try
             {
-                var dlg = new SaveFileDialog();
+                dlg = new SaveFileDialog();
                 dlg.Filter = "Excel 工作簿|*.xlsx";
                 dlg.FileName = "证照数据体检_" + DateTime.Today.ToString("yyyyMMdd") + ".xlsx";
                 if (dlg.ShowDialog() != DialogResult.OK) { return; }
@@ -259,6 +260,7 @@ namespace CertGuard.App.Pages
                 else { SkinMessageBox.Show(reason, "无忧证照管理系统"); }
             }
             catch (Exception ex) { SkinMessageBox.Show("导出失败：" + ex.Message); }
+            finally { if (dlg != null) dlg.Dispose(); }
         }
     }
 }
