@@ -83,6 +83,23 @@ namespace CertGuard.Tests
         }
 
         [Fact]
+        public void SoftwareCentrePageListsTheFirstPage()
+        {
+            // The page asks before its window exists, as it does behind the main window's tabs.
+            using (var host = new System.Windows.Forms.Form())
+            using (var page = new CertGuard.App.Pages.SoftwareCenterPage())
+            {
+                var grid = (DeskUi.SkinDataList)AppTests.Field(page, "_grid");
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                int ticks = 0;
+                timer.Tick += delegate { if (grid.Items.Count > 0 || ++ticks > 100) { timer.Stop(); host.Close(); } };
+                host.Shown += delegate { page.RefreshData(); timer.Start(); };
+                host.ShowDialog();
+                Assert.Equal(SoftwareCenterService.DefaultPageSize, grid.Items.Count);
+            }
+        }
+
+        [Fact]
         public void OnlineRegistrationIsRefused()
         {
             var r = Wait<OnlineRegisterResult>(cb => OnlineRegister.Begin("demo", "secret", cb));
