@@ -127,15 +127,15 @@ namespace CertGuard.App.Pages
             string keyword = _txtKeyword.Text.Trim();
             _lblStatus.Text = "正在加载…";
             _btnSearch.Enabled = _btnPrev.Enabled = _btnNext.Enabled = false;
-            // 结果经界面线程的同步上下文送回：页面第一次显示时句柄可能还没建好，BeginInvoke 会把结果丢掉。
-            SynchronizationContext ui = SynchronizationContext.Current;
+            // 页面第一次显示前可能还没有句柄；先建好，结果才能经 BeginInvoke 送回来。
+            if (!IsHandleCreated) CreateHandle();
             ThreadPool.QueueUserWorkItem(delegate
             {
                 AppListPage result;
                 try { result = _service.Query(page, SoftwareCenterService.DefaultPageSize, keyword); }
                 catch (Exception ex) { result = new AppListPage { PageNum = page, Error = ex.Message }; }
-                SendOrPostCallback show = delegate { if (!IsDisposed) Show(result); };
-                try { if (ui != null) ui.Post(show, null); else _busy = false; }
+                Action show = delegate { Show(result); };
+                try { if (IsHandleCreated && !IsDisposed) BeginInvoke(show); else _busy = false; }
                 catch { _busy = false; }
             });
         }
