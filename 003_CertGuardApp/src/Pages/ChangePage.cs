@@ -242,8 +242,7 @@ namespace CertGuard.App.Pages
             // Re-checks pending status in case the button state is stale. The approver is, in
             // order, the recorded approver, then the owner, then the Windows user name.
             if (c == null || c.FlowStatus != "pending") return;
-            string approver = !string.IsNullOrWhiteSpace(c.ApproverName) ? c.ApproverName
-                : (!string.IsNullOrWhiteSpace(c.OwnerName) ? c.OwnerName : Environment.UserName);
+            string approver = ApproverOf(c);
             string msg;
             if (!ChangeService.Approve(c.Id, approver, out msg))
             {
@@ -253,6 +252,12 @@ namespace CertGuard.App.Pages
             RefreshData();
             NotifyMain();
             SkinToast.Show(FindForm(), "已审批通过（" + approver + "），转入办理中");
+        }
+
+        private static string ApproverOf(CertChange c)
+        {
+            return !string.IsNullOrWhiteSpace(c.ApproverName) ? c.ApproverName
+                : (!string.IsNullOrWhiteSpace(c.OwnerName) ? c.OwnerName : Environment.UserName);
         }
 
         private void Complete()
@@ -276,8 +281,7 @@ namespace CertGuard.App.Pages
             if (!SkinMessageBox.Confirm(summary, "办理完成")) return;
             string msg;
             // A pending order is approved first, by the approver Approve would record.
-            if (c.FlowStatus == "pending" && !ChangeService.Approve(c.Id, !string.IsNullOrWhiteSpace(c.ApproverName) ? c.ApproverName
-                : (!string.IsNullOrWhiteSpace(c.OwnerName) ? c.OwnerName : Environment.UserName), out msg))
+            if (c.FlowStatus == "pending" && !ChangeService.Approve(c.Id, ApproverOf(c), out msg))
             {
                 SkinMessageBox.Show(msg ?? "审批失败", "无忧证照管理系统");
                 return;
