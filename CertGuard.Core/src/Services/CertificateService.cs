@@ -246,7 +246,7 @@ namespace CertGuard.Core.Services
                             Db.P("@id", id), Db.P("@no", no), Db.P("@name", c.Name), Db.P("@certno", c.CertNo), Db.P("@sid", subjectId), Db.P("@cid", catId), Db.P("@oid", orgId), Db.P("@uid", userId),
                             Db.P("@phone", c.Phone), Db.P("@auth", c.IssuingAuthority), Db.P("@issue", issue), Db.P("@expire", expire), Db.P("@perp", c.IsPerpetual ? 1 : 0), Db.P("@annual", c.NeedAnnualReview ? 1 : 0), Db.P("@annualdate", annualDate),
                             Db.P("@status", string.IsNullOrEmpty(c.BizStatus) ? "active" : c.BizStatus), Db.P("@importance", string.IsNullOrEmpty(c.Importance) ? "normal" : c.Importance),
-                            Db.P("@keep", c.KeepLocation), Db.P("@cost", cost), Db.P("@remark", c.Remark), Db.P("@offsets", string.IsNullOrEmpty(c.ReminderOffsets) ? (object)DBNull.Value : (object)c.ReminderOffsets), Db.P("@now", now));
+                            Db.P("@keep", c.KeepLocation), Db.P("@cost", cost), Db.P("@remark", c.Remark), Db.P("@offsets", string.IsNullOrEmpty(c.ReminderOffsets) ? (object)DBNull.Value : c.ReminderOffsets), Db.P("@now", now));
                         c.Id = id;
                         // 字段历史：新建
                         WriteHistory(cn, tx, id, "create", "", c.Name, now);
@@ -258,7 +258,7 @@ namespace CertGuard.Core.Services
                             Db.P("@name", c.Name), Db.P("@certno", c.CertNo), Db.P("@sid", subjectId), Db.P("@cid", catId), Db.P("@oid", orgId), Db.P("@uid", userId),
                             Db.P("@phone", c.Phone), Db.P("@auth", c.IssuingAuthority), Db.P("@issue", issue), Db.P("@expire", expire), Db.P("@perp", c.IsPerpetual ? 1 : 0), Db.P("@annual", c.NeedAnnualReview ? 1 : 0), Db.P("@annualdate", annualDate),
                             Db.P("@status", c.BizStatus), Db.P("@importance", c.Importance),
-                            Db.P("@keep", c.KeepLocation), Db.P("@cost", cost), Db.P("@remark", c.Remark), Db.P("@offsets", string.IsNullOrEmpty(c.ReminderOffsets) ? (object)DBNull.Value : (object)c.ReminderOffsets), Db.P("@now", now), Db.P("@id", id));
+                            Db.P("@keep", c.KeepLocation), Db.P("@cost", cost), Db.P("@remark", c.Remark), Db.P("@offsets", string.IsNullOrEmpty(c.ReminderOffsets) ? (object)DBNull.Value : c.ReminderOffsets), Db.P("@now", now), Db.P("@id", id));
                         // The expiry date is the only field whose old and new values are recorded
                         // separately; every other change produces a single "edit" history row
                         // holding the old and new names.

@@ -246,7 +246,7 @@ namespace CertGuard.Core.Services
                 List<string> ids = new List<string>();
                 // Rows already soft-deleted are matched here as well because there is no
                 // is_deleted filter, unlike Count, so clearing also removes deleted sample rows.
-                System.Data.DataTable dt = Db.Query("SELECT id,subject_id,owner_user_id,org_id,created_at FROM certificate WHERE source=@s", Db.P("@s", SourceTag));
+                var dt = Db.Query("SELECT id,subject_id,owner_user_id,org_id,created_at FROM certificate WHERE source=@s", Db.P("@s", SourceTag));
                 for (int i = 0; i < dt.Rows.Count; i++) ids.Add(Convert.ToString(dt.Rows[i][0]));
 
                 foreach (string id in ids)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Globalization;
+using System.Text;
 using System.Threading;
 using CertGuard.Core.Configuration;
 using CertGuard.Core.Data;
@@ -177,7 +178,7 @@ namespace CertGuard.Core.Services
                     "JOIN reminder_plan p ON p.id=n.plan_id AND p.enabled=1 AND p.is_deleted=0 " +
                     "WHERE p.cert_id=@c AND p.date_type='expire' AND n.enabled=1 AND n.offset_days<0 " +
                     "ORDER BY n.offset_days ASC", Db.P("@c", certId));
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
                     int off = Convert.ToInt32(dt.Rows[i][0]);

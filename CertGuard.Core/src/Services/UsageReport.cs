@@ -133,15 +133,15 @@ namespace CertGuard.Core.Services
             string anyMac = "";
             try
             {
-                foreach (System.Net.NetworkInformation.NetworkInterface nic in
-                    System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+                foreach (NetworkInterface nic in
+                    NetworkInterface.GetAllNetworkInterfaces())
                 {
                     // Only interfaces that are up are considered. Loopback and tunnel adapters are
                     // skipped, as they have no usable hardware address.
-                    if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up)
+                    if (nic.OperationalStatus != OperationalStatus.Up)
                         continue;
-                    if (nic.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback ||
-                        nic.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Tunnel)
+                    if (nic.NetworkInterfaceType == NetworkInterfaceType.Loopback ||
+                        nic.NetworkInterfaceType == NetworkInterfaceType.Tunnel)
                         continue;
                     byte[] macBytes = nic.GetPhysicalAddress().GetAddressBytes();
                     // Empty or oversized physical addresses are rejected before formatting.
@@ -154,7 +154,7 @@ namespace CertGuard.Core.Services
                     // First valid MAC seen, kept even when the interface has no IPv4. It is the
                     // last-resort identity.
                     if (anyMac.Length == 0) anyMac = cand;
-                    System.Net.NetworkInformation.IPInterfaceProperties props = GetProps(nic);
+                    IPInterfaceProperties props = GetProps(nic);
                     string nicIp = FindIPv4(props);
                     // From here on only interfaces with a routable IPv4 compete for the first and
                     // gateway slots.
@@ -194,8 +194,8 @@ namespace CertGuard.Core.Services
             return mac.Length > 0;
         }
 
-        private static System.Net.NetworkInformation.IPInterfaceProperties GetProps(
-            System.Net.NetworkInformation.NetworkInterface ni)
+        private static IPInterfaceProperties GetProps(
+            NetworkInterface ni)
         {
             // Null stands for "properties unavailable". Both HasGateway and FindIPv4 treat null as
             // no data.
@@ -204,12 +204,12 @@ namespace CertGuard.Core.Services
         }
 
         private static bool HasGateway(
-            System.Net.NetworkInformation.IPInterfaceProperties props)
+            IPInterfaceProperties props)
         {
             if (props == null) return false;
             try
             {
-                foreach (System.Net.NetworkInformation.GatewayIPAddressInformation ga in props.GatewayAddresses)
+                foreach (GatewayIPAddressInformation ga in props.GatewayAddresses)
                 {
                     // 0.0.0.0 / :: 字节全零视为无网关
                     byte[] gb = ga.Address.GetAddressBytes();
@@ -225,12 +225,12 @@ namespace CertGuard.Core.Services
 
         /// <summary>返回首个 IPv4，只过滤回环(127.x) + APIPA(169.254.x.x)。</summary>
         private static string FindIPv4(
-            System.Net.NetworkInformation.IPInterfaceProperties props)
+            IPInterfaceProperties props)
         {
             if (props == null) return "";
             try
             {
-                foreach (System.Net.NetworkInformation.UnicastIPAddressInformation ua in props.UnicastAddresses)
+                foreach (UnicastIPAddressInformation ua in props.UnicastAddresses)
                 {
                     // Only IPv4 is reported. IPv6 unicast addresses are ignored even if present.
                     if (ua.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) continue;
