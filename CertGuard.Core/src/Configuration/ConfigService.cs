@@ -12,7 +12,7 @@ namespace CertGuard.Core.Configuration
     {
         public static readonly string ConfigDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "无忧证照管理系统");
+            Branding.ConfigFolderName);
         private static readonly string ConfigFile = Path.Combine(ConfigDirectory, "config.json");
 
         private readonly JavaScriptSerializer _serializer = new JavaScriptSerializer();

@@ -34,7 +34,7 @@ namespace CertGuard.Core.Data
                 // process, and a throwing EnsureSchema leaves _connString set.
                 if (_connString != null) return;   // 幂等：已初始化则直接返回
                 string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string baseDir = Path.Combine(appData, "CertGuard");
+                string baseDir = Path.Combine(appData, Branding.DataFolderName);
                 DataDirectory = Path.Combine(baseDir, "data");
                 AttachmentsDirectory = Path.Combine(DataDirectory, "attachments");
                 BackupDirectory = Path.Combine(baseDir, "backups");

@@ -71,7 +71,7 @@ namespace CertGuard.Core.Services
         const string TempFolder = "welnorix_update";
 
         static int _checking;                    // 原子标记：避免重叠检查
-        public string CurrentVersion { get { return "1.0.5"; } }
+        public string CurrentVersion { get { return Branding.CurrentVersion; } }
         public static string Url
         {
             get
@@ -206,10 +206,10 @@ namespace CertGuard.Core.Services
         static string BuildCheckBody()
         {
             var sb = new StringBuilder();
-            sb.Append("softcode=").Append(Esc("Z03"));
+            sb.Append("softcode=").Append(Esc(Branding.SoftCode));
             var product = ProductCatalog.Find("Z03");
             if (product != null) sb.Append("&softid=").Append(product.Id.ToString(CultureInfo.InvariantCulture));
-            sb.Append("&version=").Append(Esc("1.0.5"));
+            sb.Append("&version=").Append(Esc(Branding.CurrentVersion));
             return sb.ToString();
         }
 
@@ -251,7 +251,7 @@ namespace CertGuard.Core.Services
             string[] parts = s.Split('|');
             if (parts.Length < 8) { r.Message = "服务器返回的版本信息不完整，请稍后再试。"; return; }
             var info = new UpdateInfo();
-            info.Code = "Z03";
+            info.Code = Branding.SoftCode;
             info.CurrentVersion = version;
             info.LatestVersion = (parts[1] ?? "").Trim();
             info.Size = ParseLong(parts[2]);
