@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Text;
@@ -54,7 +55,7 @@ namespace CertGuard.Core
             Group("授权内核接入");
             // The catalog lookup is only meaningful after registration, so the assertion requires
             // both the registration result and a non-null product.
-            bool reg = Services.ProductCatalogBridge.EnsureRegistered();
+            bool reg = ProductCatalogBridge.EnsureRegistered();
             var p = Elmerex.Licensing.ProductCatalog.Find("Z03");
             Assert("Z03 产品目录可查", reg && p != null, p == null ? "null" : p.Id.ToString());
             Assert("Z03 SoftId=49", p != null && p.Id == 49, "");
@@ -76,24 +77,24 @@ namespace CertGuard.Core
             // ---------- 三、证照 CRUD ----------
             Group("证照 CRUD 与编号");
             string cid = "", cid2 = "", msg;
-            var z = NewSample("A");
-            bool ok1 = CertificateService.Save(z, cfg, out msg);
-            Assert("新增证照 A", ok1 && !string.IsNullOrEmpty(z.Id), msg);
-            cid = z.Id;
+            var sampleA = NewSample("A");
+            bool ok1 = CertificateService.Save(sampleA, cfg, out msg);
+            Assert("新增证照 A", ok1 && !string.IsNullOrEmpty(sampleA.Id), msg);
+            cid = sampleA.Id;
             // Skips the read-back when Save did not assign an id, so the following assertions fail
             // with "null" rather than throwing.
-            var z2 = string.IsNullOrEmpty(cid) ? null : CertificateService.Get(cid, cfg);
-            Assert("回读名称", z2 != null && z2.Name == z.Name, z2 == null ? "null" : z2.Name);
-            Assert("内部编号格式", z2 != null && z2.InternalNo.StartsWith("ZL-"), z2 == null ? "" : z2.InternalNo);
-            Assert("派生状态已计算", z2 != null && z2.DisplayStatus.Length > 0, z2 == null ? "" : z2.DisplayStatus);
+            var readBack = string.IsNullOrEmpty(cid) ? null : CertificateService.Get(cid, cfg);
+            Assert("回读名称", readBack != null && readBack.Name == sampleA.Name, readBack == null ? "null" : readBack.Name);
+            Assert("内部编号格式", readBack != null && readBack.InternalNo.StartsWith("ZL-"), readBack == null ? "" : readBack.InternalNo);
+            Assert("派生状态已计算", readBack != null && readBack.DisplayStatus.Length > 0, readBack == null ? "" : readBack.DisplayStatus);
 
-            var z3 = NewSample("B");
-            bool ok2 = CertificateService.Save(z3, cfg, out msg);
+            var sampleB = NewSample("B");
+            bool ok2 = CertificateService.Save(sampleB, cfg, out msg);
             Assert("新增证照 B", ok2, msg);
-            cid2 = z3.Id;
+            cid2 = sampleB.Id;
             // Both samples are saved on the same day, so only the numbering logic can make their
             // internal numbers differ.
-            Assert("内部编号唯一", z.InternalNo != z3.InternalNo, z.InternalNo + " / " + z3.InternalNo);
+            Assert("内部编号唯一", sampleA.InternalNo != sampleB.InternalNo, sampleA.InternalNo + " / " + sampleB.InternalNo);
 
             // ---------- 四、提醒规则 + 幂等 ----------
             Group("提醒规则与幂等");
@@ -110,7 +111,7 @@ namespace CertGuard.Core
             int taskN = Db.Count("SELECT COUNT(1) FROM reminder_task");
             // A count is never negative, so this line only proves that the query runs.
             Assert("任务表有记录", taskN >= 0, taskN.ToString());
-            Assert("待办服务可查询", CertGuard.Core.Services.TodoService.List("all", 10) != null, "");
+            Assert("待办服务可查询", TodoService.List("all", 10) != null, "");
 
             // ---------- 五、统计 ----------
             Group("统计与备份");
@@ -157,8 +158,8 @@ namespace CertGuard.Core
             try
             {
                 // 准备一条测试证照作为附件宿主
-                var zac = NewSample("ATT");
-                if (CertificateService.Save(zac, cfg, out msg)) att = zac.Id;
+                var attachmentHost = NewSample("ATT");
+                if (CertificateService.Save(attachmentHost, cfg, out msg)) att = attachmentHost.Id;
                 Assert("附件测试证照已建", !string.IsNullOrEmpty(att), msg);
 
                 // Clears any leftover directory from an interrupted run so the two files written
@@ -199,7 +200,7 @@ namespace CertGuard.Core
                 // Excel 导出：写出 xlsx 并校验它确实是 ZIP（PK\x03\x04，OPC 容器）。
                 string xlsxPath = Path.Combine(tmpDir, "selftest.xlsx");
                 string[] hdr = { "维度", "数量" };
-                var rows = new System.Collections.Generic.List<string[]>();
+                var rows = new List<string[]>();
                 rows.Add(new[] { "行政部", "6" });
                 rows.Add(new[] { "生产部", "3" });
                 // The column widths array lines up one-to-one with the headers.
@@ -210,7 +211,7 @@ namespace CertGuard.Core
                 if (File.Exists(xlsxPath))
                 {
                     var head = new byte[2];
-                    using (var fs = new System.IO.FileStream(xlsxPath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                    using (var fs = new FileStream(xlsxPath, FileMode.Open, FileAccess.Read))
                     { fs.Read(head, 0, 2); sz = fs.Length; }
                     // A valid xlsx is a ZIP package, so the first two bytes must be "PK"; the size
                     // floor of 800 bytes rejects a stub file that has only the signature.
@@ -219,10 +220,9 @@ namespace CertGuard.Core
                 Assert("xlsx 为 ZIP(OPC) 容器", isZip && sz > 800, sz.ToString());
 
                 // 自定义提醒档位
-                string forAtt = att;
                 // Rebuilds the plan with custom offsets 120, 45 and 10 days; the node count below
                 // expects those 3 nodes plus 1 overdue node, 4 in all.
-                ReminderEngine.RebuildPlan(forAtt, DateTime.Today.AddDays(60).ToString("yyyy-MM-dd"), false, cfg, "120,45,10");
+                ReminderEngine.RebuildPlan(att, DateTime.Today.AddDays(60).ToString("yyyy-MM-dd"), false, cfg, "120,45,10");
                 string rebuilt = ReminderEngine.GetOffsets(att);
                 Assert("自定义提醒档位生效", rebuilt == "120,45,10", rebuilt);
                 Assert("节点数量=3+逾期 1", Db.Count("SELECT COUNT(1) FROM reminder_node WHERE plan_id IN (SELECT id FROM reminder_plan WHERE cert_id=@c AND enabled=1)", Db.P("@c", att)) == 4, "");
@@ -256,20 +256,20 @@ namespace CertGuard.Core
 
             // ---------- 九、台账 PDF / Excel 读回 / 体检 / 日期归一 ----------
             Group("打印 / 导入 / 体检");
-            string tmp2 = Path.Combine(Path.GetTempPath(), "z03_selftest_g9");
-            string p9 = "";
+            string printDir = Path.Combine(Path.GetTempPath(), "z03_selftest_g9");
+            string ledgerSampleId = "";
             try
             {
-                if (!Directory.Exists(tmp2)) Directory.CreateDirectory(tmp2);
+                if (!Directory.Exists(printDir)) Directory.CreateDirectory(printDir);
 
                 // 台账 PDF：必须真的出一个能读的 PDF，而不只是把窗口点出来。
                 // 用 Length>50000 判定是否嵌入了字体。
-                string pdfPath = Path.Combine(tmp2, "ledger.pdf");
-                var z9 = NewSample("P");
+                string pdfPath = Path.Combine(printDir, "ledger.pdf");
+                var ledgerSample = NewSample("P");
                 // This sample gets no attachment, so the health check below should report it as
                 // missing one.
-                CertificateService.Save(z9, cfg, out msg);
-                p9 = z9.Id;
+                CertificateService.Save(ledgerSample, cfg, out msg);
+                ledgerSampleId = ledgerSample.Id;
                 var popt = new LedgerPrintOptions(); popt.OutputPath = pdfPath; popt.GroupBy = "department"; popt.Title = "自检单位";
                 int pdfRows;
                 bool pdfOk = PrintService.BuildLedger(cfg, popt, out pdfRows, out msg);
@@ -282,13 +282,13 @@ namespace CertGuard.Core
 
                 // 导入回显：写出一份含中文的 xlsx，再读回，校验读取与类型还原。
                 // 台账里的负责人、部门、单位都是中文，写读字符不通则整张台账不可信。
-                string rtPath = Path.Combine(tmp2, "roundtrip.xlsx");
+                string rtPath = Path.Combine(printDir, "roundtrip.xlsx");
                 string[] rth = { "证照名称", "证照编号", "到期日期", "备注" };
-                var rt = new System.Collections.Generic.List<string[]>();
+                var rt = new List<string[]>();
                 rt.Add(new[] { "读回测试证照", "RT-0001", "2030-06-30", "含逗号,与空格" });
                 rt.Add(new[] { "读回测试证照2", "RT-0002", "2031-01-15", "" });
                 bool wr = ExcelExport.Write(rtPath, "读回", rth, rt, new[] { 24, 16, 14, 30 }, out msg);
-                System.Collections.Generic.List<string[]> back = null;
+                List<string[]> back = null;
                 string sheet = "";
                 bool rd = false;
                 if (wr) rd = SheetReader.Read(rtPath, out back, out sheet);
@@ -319,15 +319,15 @@ namespace CertGuard.Core
                 bool hrScanned = hr.Total >= 1 && hr.Critical + hr.Warning + hr.Info == hr.Items.Count;
                 Assert("体检可运行且分项自洽", hrOk && hrScanned, hr.Score + " 分 / " + hr.Items.Count + " 项 / " + hr.Total + " 本");
                 bool hrFound = false;
-                foreach (var it in hr.Items) if (it.Category == "缺附件" && it.CertName == z9.Name) hrFound = true;
-                Assert("体检能定位缺附件证照", hrFound, z9.Name);
+                foreach (var it in hr.Items) if (it.Category == "缺附件" && it.CertName == ledgerSample.Name) hrFound = true;
+                Assert("体检能定位缺附件证照", hrFound, ledgerSample.Name);
             }
             catch (Exception ex) { Assert("G9 执行异常", false, ex.Message); }
             finally
             {
                 // The sample is purged here, so it goes even when a step above throws.
-                if (!string.IsNullOrEmpty(p9)) CertificateService.Purge(p9);
-                try { if (Directory.Exists(tmp2)) Directory.Delete(tmp2, true); } catch { }
+                if (!string.IsNullOrEmpty(ledgerSampleId)) CertificateService.Purge(ledgerSampleId);
+                try { if (Directory.Exists(printDir)) Directory.Delete(printDir, true); } catch { }
             }
 
             // ---------- 十、换证 / 审批流程 ----------
@@ -335,16 +335,16 @@ namespace CertGuard.Core
             string flowId = "";
             try
             {
-                var zfl = NewSample("C");
-                zfl.CertNo = "OLD-0001";
+                var flowSample = NewSample("C");
+                flowSample.CertNo = "OLD-0001";
                 // The expected date of 15 days comes before the current expiry of 20 days, which
                 // is the renewal case.
-                zfl.ExpireDate = DateTime.Today.AddDays(20).ToString("yyyy-MM-dd");
-                CertificateService.Save(zfl, cfg, out msg);
-                flowId = zfl.Id;
+                flowSample.ExpireDate = DateTime.Today.AddDays(20).ToString("yyyy-MM-dd");
+                CertificateService.Save(flowSample, cfg, out msg);
+                flowId = flowSample.Id;
 
                 var ch = new CertChange();
-                ch.CertId = zfl.Id;
+                ch.CertId = flowSample.Id;
                 ch.ChangeType = "renew";
                 ch.ExpectDate = DateTime.Today.AddDays(15).ToString("yyyy-MM-dd");
                 ch.NewCertNo = "NEW-0002";
@@ -361,33 +361,33 @@ namespace CertGuard.Core
                 // The previous certificate number is recorded at registration, before completion
                 // overwrites it with NEW-0002.
                 Assert("登记时冻结原证号", got != null && got.PrevCertNo == "OLD-0001", got == null ? "" : got.PrevCertNo);
-                Assert("在办状态可被台账感知", ChangeService.HasOpen(zfl.Id), "");
+                Assert("在办状态可被台账感知", ChangeService.HasOpen(flowSample.Id), "");
 
                 // 审批通过 → 办理中
                 bool ap = ChangeService.Approve(ch.Id, "自检审批人", out msg);
                 var got2 = ChangeService.Get(ch.Id);
                 Assert("审批通过 → 办理中", ap && got2 != null && got2.FlowStatus == "doing", msg + (got2 == null ? "" : got2.FlowStatus));
-                Assert("审批留痕 approval_request", Db.Exists("SELECT 1 FROM approval_request WHERE cert_id=@c AND status='approved'", Db.P("@c", zfl.Id)), "");
+                Assert("审批留痕 approval_request", Db.Exists("SELECT 1 FROM approval_request WHERE cert_id=@c AND status='approved'", Db.P("@c", flowSample.Id)), "");
                 // The approval step is found through lifecycle_event.approval_id, so the change id
                 // is also the lifecycle_event id.
                 Assert("审批步骤有记录", Db.Exists("SELECT 1 FROM approval_step WHERE request_id=(SELECT approval_id FROM lifecycle_event WHERE id=@i)", Db.P("@i", ch.Id)), "");
 
                 // 完成 → 证照主字段被改写
                 bool cp = ChangeService.Complete(ch.Id, cfg, out msg);
-                var zback = CertificateService.Get(zfl.Id, cfg);
+                var renewed = CertificateService.Get(flowSample.Id, cfg);
                 Assert("办理完成", cp, msg);
-                Assert("新证号已回写", zback != null && zback.CertNo == "NEW-0002", zback == null ? "" : zback.CertNo);
-                Assert("新到期日已回写", zback != null && zback.ExpireDate == ch.NewExpireDate, zback == null ? "" : zback.ExpireDate);
-                Assert("字段变更留痕 lifecycle", Db.Exists("SELECT 1 FROM cert_field_history WHERE cert_id=@c AND change_type='lifecycle' AND ref_id=@r", Db.P("@c", zfl.Id), Db.P("@r", ch.Id)), "");
+                Assert("新证号已回写", renewed != null && renewed.CertNo == "NEW-0002", renewed == null ? "" : renewed.CertNo);
+                Assert("新到期日已回写", renewed != null && renewed.ExpireDate == ch.NewExpireDate, renewed == null ? "" : renewed.ExpireDate);
+                Assert("字段变更留痕 lifecycle", Db.Exists("SELECT 1 FROM cert_field_history WHERE cert_id=@c AND change_type='lifecycle' AND ref_id=@r", Db.P("@c", flowSample.Id), Db.P("@r", ch.Id)), "");
                 var got3 = ChangeService.Get(ch.Id);
                 Assert("完成后状态=已完成", got3 != null && got3.FlowStatus == "completed", got3 == null ? "" : got3.FlowStatus);
-                Assert("完成后不再计入在办", !ChangeService.HasOpen(zfl.Id), "");
+                Assert("完成后不再计入在办", !ChangeService.HasOpen(flowSample.Id), "");
                 // 新证照口径 → 提醒节点已按新到期日重建
-                Assert("完成后重建了提醒节点", Db.Count("SELECT COUNT(1) FROM reminder_node n JOIN reminder_plan p ON p.id=n.plan_id WHERE p.cert_id=@c", Db.P("@c", zfl.Id)) >= 8, Db.Count("SELECT COUNT(1) FROM reminder_node n JOIN reminder_plan p ON p.id=n.plan_id WHERE p.cert_id=@c", Db.P("@c", zfl.Id)).ToString());
+                Assert("完成后重建了提醒节点", Db.Count("SELECT COUNT(1) FROM reminder_node n JOIN reminder_plan p ON p.id=n.plan_id WHERE p.cert_id=@c", Db.P("@c", flowSample.Id)) >= 8, Db.Count("SELECT COUNT(1) FROM reminder_node n JOIN reminder_plan p ON p.id=n.plan_id WHERE p.cert_id=@c", Db.P("@c", flowSample.Id)).ToString());
 
                 // 取消流程
                 var ch2 = new CertChange();
-                ch2.CertId = zfl.Id;
+                ch2.CertId = flowSample.Id;
                 ch2.ChangeType = "annual";
                 ch2.ExpectDate = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd");
                 ChangeService.Save(ch2, out msg);
@@ -420,21 +420,21 @@ namespace CertGuard.Core
 
         private static Certificate NewSample(string tag)
         {
-            var z = new Certificate();
-            z.Name = "自检证照_" + tag;
+            var sample = new Certificate();
+            sample.Name = "自检证照_" + tag;
             // The Z03ST prefix is what the cleanup check matches; the date keeps the number unique
             // for each day.
-            z.CertNo = "Z03ST" + tag + DateTime.Today.ToString("yyyyMMdd");
-            z.SubjectName = "自检主体";
-            z.CategoryName = "其他";
-            z.OrgName = "自检部门";
-            z.OwnerName = "自检责任人";
-            z.IssuingAuthority = "自检机关";
-            z.IssueDate = DateTime.Today.AddYears(-1).ToString("yyyy-MM-dd");
+            sample.CertNo = "Z03ST" + tag + DateTime.Today.ToString("yyyyMMdd");
+            sample.SubjectName = "自检主体";
+            sample.CategoryName = "其他";
+            sample.OrgName = "自检部门";
+            sample.OwnerName = "自检责任人";
+            sample.IssuingAuthority = "自检机关";
+            sample.IssueDate = DateTime.Today.AddYears(-1).ToString("yyyy-MM-dd");
             // Expiry 20 days ahead lies inside the 30-day tier and is not yet overdue.
-            z.ExpireDate = DateTime.Today.AddDays(20).ToString("yyyy-MM-dd");   // 已在 30 档内、逾期前 → 有节点可查
-            z.BizStatus = "active"; z.Importance = "normal"; z.Remark = "selftest";
-            return z;
+            sample.ExpireDate = DateTime.Today.AddDays(20).ToString("yyyy-MM-dd");   // 已在 30 档内、逾期前 → 有节点可查
+            sample.BizStatus = "active"; sample.Importance = "normal"; sample.Remark = "selftest";
+            return sample;
         }
     }
 }
