@@ -31,26 +31,26 @@ namespace DeskUi
         /// <summary>以指定文本显示一条消息，标题为「提示」 — 等同 MessageBox表达能力</summary>
         public static DialogResult Show(string text)
         {
-            return Show((IWin32Window)null, text, "提示", MessageBoxButtons.OK, MessageBoxIcon.None);
+            return Show(null, text, "提示", MessageBoxButtons.OK, MessageBoxIcon.None);
         }
 
         /// <summary>以指定文本和标题显示一条消息 — 等同 MessageBox表达能力</summary>
         public static DialogResult Show(string text, string caption)
         {
-            return Show((IWin32Window)null, text, caption, MessageBoxButtons.OK, MessageBoxIcon.None);
+            return Show(null, text, caption, MessageBoxButtons.OK, MessageBoxIcon.None);
         }
 
         /// <summary>以指定文本、标题和按钮显示一条消息 — 等同 MessageBox表达能力</summary>
         public static DialogResult Show(string text, string caption, MessageBoxButtons buttons)
         {
-            return Show((IWin32Window)null, text, caption, buttons, MessageBoxIcon.None);
+            return Show(null, text, caption, buttons, MessageBoxIcon.None);
         }
 
         /// <summary>以指定文本、标题、按钮和图标显示一条消息 — 等同 MessageBox表达能力</summary>
         public static DialogResult Show(string text, string caption,
                                         MessageBoxButtons buttons, MessageBoxIcon icon)
         {
-            return Show((IWin32Window)null, text, caption, buttons, icon);
+            return Show(null, text, caption, buttons, icon);
         }
 
         /// <summary>完整输入：显式拥有者 + 文本 + 标题 + 按钮 + 图标。内核。</summary>
@@ -69,7 +69,7 @@ namespace DeskUi
         /// <summary>皮肤化确认弹窗（是 / 否）</summary>
         public static bool Confirm(string text, string caption)
         {
-            return Show((IWin32Window)null, text, caption,
+            return Show(null, text, caption,
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
         }
 
