@@ -351,9 +351,8 @@ namespace DeskUi
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
-            int[] xs, ws;
-            int[] xs2 = ComputeColumnRects(out ws);
-            xs = xs2;
+            int[] ws;
+            int[] xs = ComputeColumnRects(out ws);
 
             // Background fills the entire control — including whatever area ScrollableControl
             // reports as "not AutoScrollMinSize" — so a tall control whose rows don't fill
@@ -367,8 +366,7 @@ namespace DeskUi
             {
                 var hr = new Rectangle(xs[i], 0, ws[i], _headerH);
                 // Header text uses TextSecondary in the small font.
-                Color ts = t.TextSecondary;
-                DrawCellText(g, _cols[i].Text, hr, ts, UITheme.SmallFont, _cols[i].Align);
+                DrawCellText(g, _cols[i].Text, hr, t.TextSecondary, UITheme.SmallFont, _cols[i].Align);
             }
             // Header bottom divider.
             using (var p = new Pen(t.Border))
