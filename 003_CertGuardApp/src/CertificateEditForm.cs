@@ -291,15 +291,15 @@ namespace CertGuard.App
 
             _attList.Font = UITheme.ListFont;
             _attList.RowHeight = 32;
-            SkinDataColumn c1 = new SkinDataColumn();
-            c1.Text = "文件名";
-            c1.Width = 0;
-            _attList.Columns.Add(c1);
-            SkinDataColumn c2 = new SkinDataColumn();
-            c2.Text = "大小";
-            c2.Width = 64;
-            c2.Align = SkinDataAlign.Right;
-            _attList.Columns.Add(c2);
+            SkinDataColumn nameColumn = new SkinDataColumn();
+            nameColumn.Text = "文件名";
+            nameColumn.Width = 0;
+            _attList.Columns.Add(nameColumn);
+            SkinDataColumn sizeColumn = new SkinDataColumn();
+            sizeColumn.Text = "大小";
+            sizeColumn.Width = 64;
+            sizeColumn.Align = SkinDataAlign.Right;
+            _attList.Columns.Add(sizeColumn);
             Put(_cardAtt, _attList, 12, 82, 288, 190);
 
             Put(_cardAtt, _btnOpenAtt, 16, 282, 82, 32);

@@ -331,8 +331,8 @@ namespace CertGuard.App
         // 保存办理单；complete=true 时再办理完成并回写证照
         private void Save(bool complete)
         {
-            Certificate c0 = CurrentCert();
-            if (c0 == null) { Warn("请先选择要办理的证照"); return; }
+            Certificate cert = CurrentCert();
+            if (cert == null) { Warn("请先选择要办理的证照"); return; }
             DateTime dt;
             // Apply date is required; the other dates may be blank but must parse when filled.
             // TryParse uses the current culture, so formats other than yyyy-MM-dd can also pass;
@@ -351,7 +351,7 @@ namespace CertGuard.App
             if (order == null) { Warn("办理单已被删除，请刷新后重试"); return; }
             // The certificate combo is disabled for existing orders, so this only changes the link
             // on new orders.
-            order.CertId = c0.Id;
+            order.CertId = cert.Id;
             order.ChangeType = TypeKey();
             order.ApplyDate = CertificateEditForm.DateText(_applyDate.Text);
             order.ExpectDate = CertificateEditForm.DateText(_expectDate.Text);
@@ -387,12 +387,12 @@ namespace CertGuard.App
                     LogHelper.Warn("自动审批留痕失败：" + approveErr);
             }
 
-            string err2;
+            string completeErr;
             // On failure the order stays saved and the dialog stays open with the error shown;
             // Completed remains false.
-            if (!ChangeService.Complete(order.Id, AppServices.Cfg, out err2))
+            if (!ChangeService.Complete(order.Id, AppServices.Cfg, out completeErr))
             {
-                Warn(err2);
+                Warn(completeErr);
                 return;
             }
             Completed = true;

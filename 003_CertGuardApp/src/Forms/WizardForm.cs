@@ -38,11 +38,11 @@ namespace CertGuard.App.Forms
         private readonly SkinLabel _lblDesc = new SkinLabel();
 
         // 第 1 步：基本信息
-        private readonly SkinLabel _l1 = new SkinLabel();
+        private readonly SkinLabel _lblOrg = new SkinLabel();
         private readonly SkinTextBox _txtOrg = new SkinTextBox();
-        private readonly SkinLabel _l2 = new SkinLabel();
+        private readonly SkinLabel _lblPurpose = new SkinLabel();
         private readonly SkinTextBox _txtPurpose = new SkinTextBox();
-        private readonly SkinLabel _l1Hint = new SkinLabel();
+        private readonly SkinLabel _basicsHint = new SkinLabel();
 
         // 第 2 步：数据起步
         private readonly SkinButton[] _modeButtons = new SkinButton[3];
@@ -50,7 +50,7 @@ namespace CertGuard.App.Forms
         /// Indexed in parallel with _modeButtons and ModeOrder.
         /// </summary>
         private readonly SkinLabel[] _modeHints = new SkinLabel[3];
-        private readonly SkinLabel _l2Hint = new SkinLabel();
+        private readonly SkinLabel _startHint = new SkinLabel();
         /// <summary>
         /// Demo is preselected, so pressing Next on step 2 without clicking a button starts with
         /// demo data.
@@ -58,15 +58,15 @@ namespace CertGuard.App.Forms
         private WizardStartMode _mode = WizardStartMode.Demo;
 
         // 第 3 步：提醒
-        private readonly SkinLabel _l3 = new SkinLabel();
+        private readonly SkinLabel _lblTimes = new SkinLabel();
         private readonly SkinTextBox _txtTimes = new SkinTextBox();
-        private readonly SkinLabel _l4 = new SkinLabel();
+        private readonly SkinLabel _lblPreset = new SkinLabel();
         private readonly SkinComboBox _cboPreset = new SkinComboBox();
-        private readonly SkinLabel _l5 = new SkinLabel();
+        private readonly SkinLabel _lblAutoRun = new SkinLabel();
         private readonly SkinToggleSwitch _tglAutoRun = new SkinToggleSwitch();
-        private readonly SkinLabel _l6 = new SkinLabel();
+        private readonly SkinLabel _lblTray = new SkinLabel();
         private readonly SkinToggleSwitch _tglTray = new SkinToggleSwitch();
-        private readonly SkinLabel _l3Hint = new SkinLabel();
+        private readonly SkinLabel _reminderHint = new SkinLabel();
 
         // 底部按钮
         private readonly SkinButton _btnBack = new SkinButton();
@@ -190,39 +190,39 @@ namespace CertGuard.App.Forms
             _cardBody.Controls.Add(_lblDesc);
 
             // ---- 第 1 步 ----
-            _l1.Text = "单位 / 台账名称";
-            _l1.Style = SkinLabelStyle.Section;
-            _l1.Tag = SkinLabelStyle.Section;
-            _l1.AutoSize = false;
-            _l1.TextAlign = ContentAlignment.MiddleLeft;
-            _l1.Bounds = new Rectangle(24, 120, 160, 26);
-            _cardBody.Controls.Add(_l1);
+            _lblOrg.Text = "单位 / 台账名称";
+            _lblOrg.Style = SkinLabelStyle.Section;
+            _lblOrg.Tag = SkinLabelStyle.Section;
+            _lblOrg.AutoSize = false;
+            _lblOrg.TextAlign = ContentAlignment.MiddleLeft;
+            _lblOrg.Bounds = new Rectangle(24, 120, 160, 26);
+            _cardBody.Controls.Add(_lblOrg);
 
             _txtOrg.Placeholder = "如：星海商贸有限公司";
             _txtOrg.Font = UITheme.InputFont;
             _txtOrg.Bounds = new Rectangle(24, 150, 460, 34);
             _cardBody.Controls.Add(_txtOrg);
 
-            _l2.Text = "常用迎检用途（可空）";
-            _l2.Style = SkinLabelStyle.Section;
-            _l2.Tag = SkinLabelStyle.Section;
-            _l2.AutoSize = false;
-            _l2.TextAlign = ContentAlignment.MiddleLeft;
-            _l2.Bounds = new Rectangle(24, 206, 200, 26);
-            _cardBody.Controls.Add(_l2);
+            _lblPurpose.Text = "常用迎检用途（可空）";
+            _lblPurpose.Style = SkinLabelStyle.Section;
+            _lblPurpose.Tag = SkinLabelStyle.Section;
+            _lblPurpose.AutoSize = false;
+            _lblPurpose.TextAlign = ContentAlignment.MiddleLeft;
+            _lblPurpose.Bounds = new Rectangle(24, 206, 200, 26);
+            _cardBody.Controls.Add(_lblPurpose);
 
             _txtPurpose.Placeholder = "如：2026 年度体系审核迎检（会印在台账表头）";
             _txtPurpose.Font = UITheme.InputFont;
             _txtPurpose.Bounds = new Rectangle(24, 236, 460, 34);
             _cardBody.Controls.Add(_txtPurpose);
 
-            _l1Hint.Style = SkinLabelStyle.Caption;
-            _l1Hint.Tag = SkinLabelStyle.Caption;
-            _l1Hint.AutoSize = false;
-            _l1Hint.TextAlign = ContentAlignment.TopLeft;
-            _l1Hint.Bounds = new Rectangle(24, 290, 460, 110);
-            _l1Hint.Text = "这两项只影响打印出来的台账表头，随时可在设置里改。\r\n证照台账的「证照主体」可以由多个单位/分支机构组成，首次录入时会自动建立。";
-            _cardBody.Controls.Add(_l1Hint);
+            _basicsHint.Style = SkinLabelStyle.Caption;
+            _basicsHint.Tag = SkinLabelStyle.Caption;
+            _basicsHint.AutoSize = false;
+            _basicsHint.TextAlign = ContentAlignment.TopLeft;
+            _basicsHint.Bounds = new Rectangle(24, 290, 460, 110);
+            _basicsHint.Text = "这两项只影响打印出来的台账表头，随时可在设置里改。\r\n证照台账的「证照主体」可以由多个单位/分支机构组成，首次录入时会自动建立。";
+            _cardBody.Controls.Add(_basicsHint);
 
             // ---- 第 2 步 ----
             string[] mTitles =
@@ -254,22 +254,22 @@ namespace CertGuard.App.Forms
                 hint.Text = mDescs[i];
                 _modeHints[i] = hint;
             }
-            _l2Hint.Style = SkinLabelStyle.Caption;
-            _l2Hint.Tag = SkinLabelStyle.Caption;
-            _l2Hint.AutoSize = false;
-            _l2Hint.TextAlign = ContentAlignment.TopLeft;
-            _l2Hint.Bounds = new Rectangle(24, 372, 460, 44);
-            _l2Hint.Text = "演示数据带标记，可在「设置中心 → 数据与备份」整批清除，不影响自己录入的证照。";
-            _cardBody.Controls.Add(_l2Hint);
+            _startHint.Style = SkinLabelStyle.Caption;
+            _startHint.Tag = SkinLabelStyle.Caption;
+            _startHint.AutoSize = false;
+            _startHint.TextAlign = ContentAlignment.TopLeft;
+            _startHint.Bounds = new Rectangle(24, 372, 460, 44);
+            _startHint.Text = "演示数据带标记，可在「设置中心 → 数据与备份」整批清除，不影响自己录入的证照。";
+            _cardBody.Controls.Add(_startHint);
 
             // ---- 第 3 步 ----
-            _l3.Text = "每日检查时刻";
-            _l3.Style = SkinLabelStyle.Section;
-            _l3.Tag = SkinLabelStyle.Section;
-            _l3.AutoSize = false;
-            _l3.TextAlign = ContentAlignment.MiddleLeft;
-            _l3.Bounds = new Rectangle(24, 116, 160, 26);
-            _cardBody.Controls.Add(_l3);
+            _lblTimes.Text = "每日检查时刻";
+            _lblTimes.Style = SkinLabelStyle.Section;
+            _lblTimes.Tag = SkinLabelStyle.Section;
+            _lblTimes.AutoSize = false;
+            _lblTimes.TextAlign = ContentAlignment.MiddleLeft;
+            _lblTimes.Bounds = new Rectangle(24, 116, 160, 26);
+            _cardBody.Controls.Add(_lblTimes);
 
             _txtTimes.Placeholder = "09:00";
             _txtTimes.Text = "09:00";
@@ -277,13 +277,13 @@ namespace CertGuard.App.Forms
             _txtTimes.Bounds = new Rectangle(24, 144, 140, 34);
             _cardBody.Controls.Add(_txtTimes);
 
-            _l4.Text = "提前提醒档位";
-            _l4.Style = SkinLabelStyle.Section;
-            _l4.Tag = SkinLabelStyle.Section;
-            _l4.AutoSize = false;
-            _l4.TextAlign = ContentAlignment.MiddleLeft;
-            _l4.Bounds = new Rectangle(190, 116, 140, 26);
-            _cardBody.Controls.Add(_l4);
+            _lblPreset.Text = "提前提醒档位";
+            _lblPreset.Style = SkinLabelStyle.Section;
+            _lblPreset.Tag = SkinLabelStyle.Section;
+            _lblPreset.AutoSize = false;
+            _lblPreset.TextAlign = ContentAlignment.MiddleLeft;
+            _lblPreset.Bounds = new Rectangle(190, 116, 140, 26);
+            _cardBody.Controls.Add(_lblPreset);
 
             _cboPreset.Font = UITheme.InputFont;
             _cboPreset.Bounds = new Rectangle(190, 144, 294, 34);
@@ -294,35 +294,35 @@ namespace CertGuard.App.Forms
             _cboPreset.SelectedIndex = 0;
             _cardBody.Controls.Add(_cboPreset);
 
-            _l5.Text = "开机自动启动（推荐开启，否则关机期间不会提醒）";
-            _l5.Style = SkinLabelStyle.Section;
-            _l5.Tag = SkinLabelStyle.Section;
-            _l5.AutoSize = false;
-            _l5.TextAlign = ContentAlignment.MiddleLeft;
-            _l5.Bounds = new Rectangle(24, 200, 380, 30);
-            _cardBody.Controls.Add(_l5);
+            _lblAutoRun.Text = "开机自动启动（推荐开启，否则关机期间不会提醒）";
+            _lblAutoRun.Style = SkinLabelStyle.Section;
+            _lblAutoRun.Tag = SkinLabelStyle.Section;
+            _lblAutoRun.AutoSize = false;
+            _lblAutoRun.TextAlign = ContentAlignment.MiddleLeft;
+            _lblAutoRun.Bounds = new Rectangle(24, 200, 380, 30);
+            _cardBody.Controls.Add(_lblAutoRun);
             _tglAutoRun.Bounds = new Rectangle(424, 204, 40, 22);
             _tglAutoRun.Checked = true;
             _cardBody.Controls.Add(_tglAutoRun);
 
-            _l6.Text = "关闭窗口时最小化到托盘，后台继续盯到期";
-            _l6.Style = SkinLabelStyle.Section;
-            _l6.Tag = SkinLabelStyle.Section;
-            _l6.AutoSize = false;
-            _l6.TextAlign = ContentAlignment.MiddleLeft;
-            _l6.Bounds = new Rectangle(24, 244, 380, 30);
-            _cardBody.Controls.Add(_l6);
+            _lblTray.Text = "关闭窗口时最小化到托盘，后台继续盯到期";
+            _lblTray.Style = SkinLabelStyle.Section;
+            _lblTray.Tag = SkinLabelStyle.Section;
+            _lblTray.AutoSize = false;
+            _lblTray.TextAlign = ContentAlignment.MiddleLeft;
+            _lblTray.Bounds = new Rectangle(24, 244, 380, 30);
+            _cardBody.Controls.Add(_lblTray);
             _tglTray.Bounds = new Rectangle(424, 248, 40, 22);
             _tglTray.Checked = true;
             _cardBody.Controls.Add(_tglTray);
 
-            _l3Hint.Style = SkinLabelStyle.Caption;
-            _l3Hint.Tag = SkinLabelStyle.Caption;
-            _l3Hint.AutoSize = false;
-            _l3Hint.TextAlign = ContentAlignment.TopLeft;
-            _l3Hint.Bounds = new Rectangle(24, 292, 460, 116);
-            _l3Hint.Text = "命中档位先写「提醒待办」（必达），再叠加托盘气泡、置顶弹窗与声音。\r\n22:00–08:00 只生成待办不打扰；关机跨天的节点下次启动补算。";
-            _cardBody.Controls.Add(_l3Hint);
+            _reminderHint.Style = SkinLabelStyle.Caption;
+            _reminderHint.Tag = SkinLabelStyle.Caption;
+            _reminderHint.AutoSize = false;
+            _reminderHint.TextAlign = ContentAlignment.TopLeft;
+            _reminderHint.Bounds = new Rectangle(24, 292, 460, 116);
+            _reminderHint.Text = "命中档位先写「提醒待办」（必达），再叠加托盘气泡、置顶弹窗与声音。\r\n22:00–08:00 只生成待办不打扰；关机跨天的节点下次启动补算。";
+            _cardBody.Controls.Add(_reminderHint);
         }
 
         private void BuildButtons()
@@ -436,15 +436,15 @@ namespace CertGuard.App.Forms
         /// </summary>
         private void SetStepVisible(int step, bool visible)
         {
-            Control[] c1 = { _l1, _txtOrg, _l2, _txtPurpose, _l1Hint };
-            Control[] c2 = { _l2Hint };
-            Control[] c3 = { _l3, _txtTimes, _l4, _cboPreset, _l5, _tglAutoRun, _l6, _tglTray, _l3Hint };
-            for (int i = 0; i < c1.Length; i++) if (step == 1) c1[i].Visible = visible;
-            for (int i = 0; i < c2.Length; i++) if (step == 2) c2[i].Visible = visible;
-            for (int i = 0; i < c3.Length; i++) if (step == 3) c3[i].Visible = visible;
+            Control[] basicsControls = { _lblOrg, _txtOrg, _lblPurpose, _txtPurpose, _basicsHint };
+            Control[] startControls = { _startHint };
+            Control[] reminderControls = { _lblTimes, _txtTimes, _lblPreset, _cboPreset, _lblAutoRun, _tglAutoRun, _lblTray, _tglTray, _reminderHint };
+            for (int i = 0; i < basicsControls.Length; i++) if (step == 1) basicsControls[i].Visible = visible;
+            for (int i = 0; i < startControls.Length; i++) if (step == 2) startControls[i].Visible = visible;
+            for (int i = 0; i < reminderControls.Length; i++) if (step == 3) reminderControls[i].Visible = visible;
 
-            // Step 2's mode buttons and hints are in arrays rather than c2, so they are toggled
-            // here.
+            // Step 2's mode buttons and hints are in arrays rather than startControls, so they are
+            // toggled here.
             if (step == 2)
             {
                 for (int i = 0; i < _modeButtons.Length; i++)

@@ -157,9 +157,9 @@ namespace CertGuard.App.Pages
             Place(_cardActions, 16, actionsY, w, actionsCardH);
             // The hint fills the space after the last button on whichever row it ended on, and is
             // hidden when less than 160 pixels remain.
-            int hintW2 = (w - 16) - bx;
-            Place(_lblActionHint, bx, by, hintW2, 34);
-            _lblActionHint.Visible = hintW2 >= 160;
+            int hintW = (w - 16) - bx;
+            Place(_lblActionHint, bx, by, hintW, 34);
+            _lblActionHint.Visible = hintW >= 160;
 
             int listY = actionsY + actionsCardH + 12;
             // Adding 16 lets the list card reach the page's bottom margin, with a minimum of 140

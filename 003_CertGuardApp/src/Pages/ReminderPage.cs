@@ -112,9 +112,9 @@ namespace CertGuard.App.Pages
             Place(_btnDone, 16, by, 118, 34);
             Place(_btnIgnore, 142, by, 118, 34);
             Place(_btnOpenCert, 268, by, 104, 34);
-            int barLeft2 = w - 16 - 380;
-            Place(_lblHint, 380, by, barLeft2 > 0 ? barLeft2 : 0, 34);
-            _lblHint.Visible = barLeft2 >= 180;
+            int hintW = w - 16 - 380;
+            Place(_lblHint, 380, by, hintW > 0 ? hintW : 0, 34);
+            _lblHint.Visible = hintW >= 180;
             _lblHint.TextAlign = ContentAlignment.MiddleRight;
         }
 
