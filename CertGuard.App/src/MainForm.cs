@@ -39,8 +39,8 @@ namespace CertGuard.App
         private SkinButton btnOpenSettings;
         private Panel navPanel;
         private Panel navScroll;
-        private SkinLabel lblNavGroup1;
-        private SkinLabel lblNavGroup2;
+        private SkinLabel lblNavGroupCerts;
+        private SkinLabel lblNavGroupServices;
         private SkinNavItem navDashboard;
         private SkinNavItem navCerts;
         private SkinNavItem navReminders;
@@ -96,7 +96,7 @@ namespace CertGuard.App
                     picBrand.Image=Image.FromStream(ms);
                 }
             }
-            catch(System.Exception ex)
+            catch(Exception ex)
             {
                 LogHelper.Warn("加载品牌图标失败: "+ex.Message);
             }
@@ -110,7 +110,7 @@ namespace CertGuard.App
                 String path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Resources","splash-logo.ico");
                 if (File.Exists(path)) return new Icon(path,SystemInformation.SmallIconSize.Width,SystemInformation.SmallIconSize.Height);
             }
-            catch(System.Exception ex)
+            catch(Exception ex)
             {
                 LogHelper.Warn("加载窗口图标失败: "+ex.Message);
             }
@@ -247,8 +247,8 @@ namespace CertGuard.App
             try
             {
                 int nx = 14, ny = 12;
-                SkinNavItem[] nav1 = new[] { navDashboard, navCerts, navCalendar, navReminders, navChange, navReports, navHealth };
-                SkinNavItem[] nav2 = new[] { navSettings, navCustom, navAppStore };
+                SkinNavItem[] certNavs = new[] { navDashboard, navCerts, navCalendar, navReminders, navChange, navReports, navHealth };
+                SkinNavItem[] serviceNavs = new[] { navSettings, navCustom, navAppStore };
 
                 // 底部卡片固定在导航区下方，其余高度留给分组菜单。
                 int footerY = nh - 14 - 112;
@@ -264,13 +264,13 @@ namespace CertGuard.App
                     navItemH = Math.Max(28,Math.Min(42,availableFor20));
                     navStepNow = navItemH + 4;
                 }
-                lblNavGroup1.Bounds = new Rectangle(Sc(nx + 4), Sc(ny - _navScroll), Sc(nw - 32), Sc(22));
+                lblNavGroupCerts.Bounds = new Rectangle(Sc(nx + 4), Sc(ny - _navScroll), Sc(nw - 32), Sc(22));
                 ny += 26;
-                foreach (SkinNavItem it in nav1) { it.Bounds = new Rectangle(Sc(nx), Sc(ny - _navScroll), Sc(nw - 28), Sc(navItemH)); ny += navStepNow; }
+                foreach (SkinNavItem it in certNavs) { it.Bounds = new Rectangle(Sc(nx), Sc(ny - _navScroll), Sc(nw - 28), Sc(navItemH)); ny += navStepNow; }
                 ny += 6;
-                lblNavGroup2.Bounds = new Rectangle(Sc(nx + 4), Sc(ny - _navScroll), Sc(nw - 32), Sc(22));
+                lblNavGroupServices.Bounds = new Rectangle(Sc(nx + 4), Sc(ny - _navScroll), Sc(nw - 32), Sc(22));
                 ny += 26;
-                foreach (SkinNavItem it in nav2) { it.Bounds = new Rectangle(Sc(nx), Sc(ny - _navScroll), Sc(nw - 28), Sc(navItemH)); ny += navStepNow; }
+                foreach (SkinNavItem it in serviceNavs) { it.Bounds = new Rectangle(Sc(nx), Sc(ny - _navScroll), Sc(nw - 28), Sc(navItemH)); ny += navStepNow; }
                 _navStep = navStepNow; _navItemH = navItemH; _navViewH = navViewH;
                 // ny is now the logical bottom of the last item. Only the part beyond the visible
                 // height can be scrolled, and _navScroll is pulled back when the view grows.
@@ -290,9 +290,9 @@ namespace CertGuard.App
                 int barW = nw - 28 - (_navMax > 0 ? 12 : 0);
                 if (_navMax > 0)
                 {
-                    lblNavGroup1.Width = Sc(barW - 4); lblNavGroup2.Width = Sc(barW - 4);
-                    foreach (SkinNavItem it in nav1) it.Width = Sc(barW);
-                    foreach (SkinNavItem it in nav2) it.Width = Sc(barW);
+                    lblNavGroupCerts.Width = Sc(barW - 4); lblNavGroupServices.Width = Sc(barW - 4);
+                    foreach (SkinNavItem it in certNavs) it.Width = Sc(barW);
+                    foreach (SkinNavItem it in serviceNavs) it.Width = Sc(barW);
                 }
                 navScroll.Bounds = new Rectangle(0, 0, Sc(nw), Sc(navViewH));
 
@@ -423,8 +423,8 @@ namespace CertGuard.App
             lblTitle.Style = SkinLabelStyle.Primary;
             lblTopStatus.Style = SkinLabelStyle.Muted;
             lblThemeLabel.Style = SkinLabelStyle.Primary;
-            lblNavGroup1.Style = SkinLabelStyle.Muted;
-            lblNavGroup2.Style = SkinLabelStyle.Muted;
+            lblNavGroupCerts.Style = SkinLabelStyle.Muted;
+            lblNavGroupServices.Style = SkinLabelStyle.Muted;
             lblNavVersion.Style = SkinLabelStyle.Muted;
             lblNavLicense.Style = SkinLabelStyle.Muted;
             LayoutTopBar();
@@ -479,8 +479,8 @@ namespace CertGuard.App
             btnOpenSettings = new SkinButton();
             navPanel = new Panel();
             navScroll = new Panel();
-            lblNavGroup1 = new SkinLabel();
-            lblNavGroup2 = new SkinLabel();
+            lblNavGroupCerts = new SkinLabel();
+            lblNavGroupServices = new SkinLabel();
             navDashboard = new SkinNavItem();
             navCerts = new SkinNavItem();
             navReminders = new SkinNavItem();
@@ -549,8 +549,8 @@ namespace CertGuard.App
             // 左侧导航
             navPanel.Dock = DockStyle.Left;
             navPanel.Width = 208;
-            navScroll.Controls.Add(lblNavGroup1);
-            navScroll.Controls.Add(lblNavGroup2);
+            navScroll.Controls.Add(lblNavGroupCerts);
+            navScroll.Controls.Add(lblNavGroupServices);
             navScroll.Controls.Add(navDashboard);
             navScroll.Controls.Add(navCerts);
             navScroll.Controls.Add(navCalendar);
@@ -564,15 +564,15 @@ namespace CertGuard.App
             navPanel.Controls.Add(navScroll);
             navPanel.Controls.Add(cardNavFooter);
 
-            lblNavGroup1.AutoSize = false;
-            lblNavGroup1.Style = SkinLabelStyle.Muted;
-            lblNavGroup1.Tag = SkinLabelStyle.Muted;
-            lblNavGroup1.Text = "证照管理";
+            lblNavGroupCerts.AutoSize = false;
+            lblNavGroupCerts.Style = SkinLabelStyle.Muted;
+            lblNavGroupCerts.Tag = SkinLabelStyle.Muted;
+            lblNavGroupCerts.Text = "证照管理";
 
-            lblNavGroup2.AutoSize = false;
-            lblNavGroup2.Style = SkinLabelStyle.Muted;
-            lblNavGroup2.Tag = SkinLabelStyle.Muted;
-            lblNavGroup2.Text = "扩展与服务";
+            lblNavGroupServices.AutoSize = false;
+            lblNavGroupServices.Style = SkinLabelStyle.Muted;
+            lblNavGroupServices.Tag = SkinLabelStyle.Muted;
+            lblNavGroupServices.Text = "扩展与服务";
 
             navDashboard.Caption = "驾驶舱";
             navDashboard.IconText = "🏠";

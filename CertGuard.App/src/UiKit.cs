@@ -13,7 +13,7 @@ namespace CertGuard.App
         public static SkinCard Card(Form owner, int x, int y, int w, int h)
         {
             SkinCard c = new SkinCard();
-            c.Padding = new System.Windows.Forms.Padding(0);
+            c.Padding = new Padding(0);
             c.Bounds = new Rectangle(x, y, w, h);
             owner.Controls.Add(c);
             return c;

@@ -13,7 +13,7 @@ namespace CertGuard.App
         private readonly UpdateInfo _info;
         private readonly ProgressBar _bar = new ProgressBar();
         private readonly Label _msg = new Label();
-        private readonly Button _go = new Button();
+        private readonly Button _btnInstall = new Button();
 
         /// <summary>
         /// Every field of info is guarded against null, so the dialog can be built without update
@@ -59,11 +59,11 @@ namespace CertGuard.App
             _msg.Size = new Size(460, 24);
             Controls.Add(_msg);
 
-            _go.Text = "下载并安装";
-            _go.Location = new Point(256, 268);
-            _go.Size = new Size(120, 30);
-            _go.Click += (a, b) => Download();
-            Controls.Add(_go);
+            _btnInstall.Text = "下载并安装";
+            _btnInstall.Location = new Point(256, 268);
+            _btnInstall.Size = new Size(120, 30);
+            _btnInstall.Click += (a, b) => Download();
+            Controls.Add(_btnInstall);
 
             Button cancel = new Button();
             cancel.Text = "稍后";
@@ -79,7 +79,7 @@ namespace CertGuard.App
             if (_info == null || AppServices.Update == null) return;
             // The button stays disabled while a download is running and is enabled again on each
             // failure path, so a retry is possible.
-            _go.Enabled = false;
+            _btnInstall.Enabled = false;
             _msg.Text = "正在下载升级包…";
             AppServices.Update.DownloadAsync(_info,
                 (done, total) => { try { if (IsHandleCreated) BeginInvoke(new Action(() =>
@@ -96,8 +96,8 @@ namespace CertGuard.App
                         string err;
                         // Closing the dialog (稍后) cancels the download and launches nothing.
                         if (IsDisposed) return;
-                        if (r == null || !r.Ok) { _msg.Text = "下载失败：" + (r == null ? "无结果" : r.Message); _go.Enabled = true; return; }
-                        if (!AppServices.Update.LaunchInstaller(r.Path, out err)) { _msg.Text = "启动安装失败：" + err; _go.Enabled = true; return; }
+                        if (r == null || !r.Ok) { _msg.Text = "下载失败：" + (r == null ? "无结果" : r.Message); _btnInstall.Enabled = true; return; }
+                        if (!AppServices.Update.LaunchInstaller(r.Path, out err)) { _msg.Text = "启动安装失败：" + err; _btnInstall.Enabled = true; return; }
                         // The application exits only after the installer has launched
                         // successfully.
                         Program.Exit();

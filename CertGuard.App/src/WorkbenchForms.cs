@@ -31,7 +31,7 @@ namespace CertGuard.App
             Label t = new Label();
             t.Text = hit.IsMakeup ? "补发提醒" : "证照到期提醒";
             t.ForeColor = Color.White;
-            t.Font = new System.Drawing.Font("微软雅黑", 12F, FontStyle.Bold);
+            t.Font = new Font("微软雅黑", 12F, FontStyle.Bold);
             t.Location = new Point(14, 12); t.AutoSize = true;
             f.Controls.Add(t);
             Label m = new Label();
